@@ -1,0 +1,322 @@
+// Stand-in for the Unity engine: GameObject, Component, Behaviour. Components live in their object's
+// list; AddComponent runs Awake (and OnEnable) at once when the object is active.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public sealed partial class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        internal bool dontDestroyOnLoad;
+        private bool activeSelfValue = true;
+        private int layerValue;
+
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            AddComponentInternal(typeof(Transform));
+        }
+
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type type in components)
+            {
+                AddComponent(type);
+            }
+        }
+
+        public Transform transform => (Transform)components[0];
+
+        public GameObject gameObject => this;
+
+        public int layer
+        {
+            get => layerValue;
+            set => layerValue = value;
+        }
+
+        public string tag { get; set; } = "Untagged";
+
+        public bool activeSelf => activeSelfValue;
+
+        public bool activeInHierarchy =>
+            !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        public bool CompareTag(string other) => tag == other;
+
+        public void SetActive(bool value)
+        {
+            if (value == activeSelfValue)
+            {
+                return;
+            }
+            bool was = activeInHierarchy;
+            activeSelfValue = value;
+            if (was != activeInHierarchy)
+            {
+                EngineDriver.ActiveChanged(this, !was);
+            }
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == typeof(Transform))
+            {
+                return transform;
+            }
+            Component component = AddComponentInternal(componentType);
+            EngineDriver.ComponentAdded(component);
+            return component;
+        }
+
+        private Component AddComponentInternal(Type componentType)
+        {
+            Component.pendingOwner = this;
+            try
+            {
+                var component = (Component)Activator.CreateInstance(componentType, true);
+                component.owner = this;
+                components.Add(component);
+                return component;
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                throw e.InnerException ?? e;
+            }
+            finally
+            {
+                Component.pendingOwner = null;
+            }
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
+
+        public Component GetComponent(string type) => components.FirstOrDefault(c => c && c.GetType().Name == type);
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null && (!(component is Object o) || o);
+        }
+
+        public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
+
+        public Component[] GetComponents(Type type) => components.Where(c => c && type.IsInstanceOfType(c)).ToArray();
+
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            results.AddRange(GetComponents<T>());
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+
+        public Component GetComponentInChildren(Type type, bool includeInactive) =>
+            GetComponentsInChildren(type, includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) =>
+            GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
+
+        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
+        {
+            var found = new List<Component>();
+            Collect(transform, type, includeInactive, found);
+            return found.ToArray();
+        }
+
+        private static void Collect(Transform t, Type type, bool includeInactive, List<Component> found)
+        {
+            if (!includeInactive && !t.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            found.AddRange(t.gameObject.GetComponents(type));
+            foreach (Transform child in t.children.ToArray())
+            {
+                Collect(child, type, includeInactive, found);
+            }
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
+
+        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
+
+        public Component GetComponentInParent(Type type, bool includeInactive) =>
+            GetComponentsInParent(type, includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+
+        public T[] GetComponentsInParent<T>(bool includeInactive) =>
+            GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
+
+        public Component[] GetComponentsInParent(Type type, bool includeInactive)
+        {
+            var found = new List<Component>();
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    found.AddRange(t.gameObject.GetComponents(type));
+                }
+            }
+            return found.ToArray();
+        }
+
+        public static GameObject Find(string name) =>
+            FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            EngineDriver.PrimitiveCreated?.Invoke(go, type);
+            return go;
+        }
+
+        public void SendMessage(string methodName) => EngineDriver.SendToObject(this, methodName);
+
+        internal override Object CloneObject() => EngineDriver.CloneHierarchy(this, null);
+
+        internal override void DestroyNow()
+        {
+            if (destroyed)
+            {
+                return;
+            }
+            foreach (Transform child in transform.children.ToArray())
+            {
+                child.gameObject.DestroyNow();
+            }
+            foreach (Component c in components.ToArray().Reverse())
+            {
+                c.DestroyNow();
+            }
+            transform.SetParent(null, true);
+            base.DestroyNow();
+        }
+    }
+
+    public partial class Component : Object
+    {
+        [ThreadStatic]
+        internal static GameObject pendingOwner;
+        internal GameObject owner;
+
+        public Component()
+        {
+            owner = pendingOwner;
+        }
+
+        public GameObject gameObject => owner;
+
+        public Transform transform => owner.transform;
+
+        public override string name
+        {
+            get => owner != null ? owner.name : base.name;
+            set
+            {
+                if (owner != null)
+                {
+                    owner.name = value;
+                }
+            }
+        }
+
+        public string tag
+        {
+            get => owner.tag;
+            set => owner.tag = value;
+        }
+
+        public bool CompareTag(string other) => owner.tag == other;
+
+        public T GetComponent<T>() => owner.GetComponent<T>();
+
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+
+        public Component[] GetComponents(Type type) => owner.GetComponents(type);
+
+        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
+
+        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
+
+        public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => owner.GetComponentsInChildren(type, includeInactive);
+
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+
+        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
+
+        public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>();
+
+        public T[] GetComponentsInParent<T>(bool includeInactive) => owner.GetComponentsInParent<T>(includeInactive);
+
+        public void SendMessage(string methodName) => owner.SendMessage(methodName);
+
+        internal override Object CloneObject() => EngineDriver.CloneHierarchy(owner, this);
+
+        internal override void DestroyNow()
+        {
+            if (destroyed)
+            {
+                return;
+            }
+            EngineDriver.ComponentDestroying(this);
+            owner?.components.Remove(this);
+            base.DestroyNow();
+        }
+    }
+
+    public partial class Behaviour : Component
+    {
+        private bool enabledValue = true;
+
+        public bool enabled
+        {
+            get => enabledValue;
+            set
+            {
+                if (enabledValue == value)
+                {
+                    return;
+                }
+                enabledValue = value;
+                if (gameObject != null && gameObject.activeInHierarchy)
+                {
+                    EngineDriver.Send(this, value ? "OnEnable" : "OnDisable");
+                }
+            }
+        }
+
+        public bool isActiveAndEnabled => enabledValue && gameObject != null && gameObject.activeInHierarchy;
+    }
+}
