@@ -303,6 +303,8 @@ namespace Sandevistan
             _bodyStatChange = new BodyStatChange(body, multiplier);
             _bodyStatChange.Apply();
 
+            // Active before the visual is set up, so its first camera update eases the field of view up.
+            _active = true;
             CreateMaskedWorldVisual(body);
 
             // Enhanced mode divides all three scales by 3, with a floor of 0.01. Example: 0.1
@@ -315,7 +317,6 @@ namespace Sandevistan
             // coop get only the local stat boost.
             _worldEffectsActive = NetworkServer.active || _soloActivation;
 
-            _active = true;
             _loggedEnemyCountForActivation = false;
             _activeUntil = Time.unscaledTime + Mathf.Max(0.1f, _duration.Value);
             // The first afterimage spawns on the next Update.
@@ -455,7 +456,7 @@ namespace Sandevistan
                 RoR2.Projectile.ProjectileSimple simple = projectile.GetComponent<RoR2.Projectile.ProjectileSimple>();
                 if (simple != null)
                 {
-                    speed = Mathf.Max(speed, simple.desiredForwardSpeed);
+                    speed = Mathf.Max(speed, simple.desiredForwardSpeed * Mathf.Max(0.01f, _activeProjectileTimeScale));
                     // The speed is divided by the projectile time scale to undo the slowdown, with
                     // a floor of 10. Example: 5 at scale 0.25 becomes 20.
                     float restoredSpeed = speed / Mathf.Max(0.01f, _activeProjectileTimeScale);

@@ -204,6 +204,7 @@ namespace UnityEngine
             {
                 return;
             }
+            Transform own = transform;
             foreach (Transform child in transform.children.ToArray())
             {
                 child.gameObject.DestroyNow();
@@ -212,7 +213,8 @@ namespace UnityEngine
             {
                 c.DestroyNow();
             }
-            transform.SetParent(null, true);
+            // The transform is gone from the component list by now: detach through the saved one.
+            own.parent?.children.Remove(own);
             base.DestroyNow();
         }
     }

@@ -242,7 +242,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Bounds
+    public partial struct Bounds
     {
         public Bounds(Vector3 center, Vector3 size)
         {
