@@ -671,7 +671,7 @@ namespace UltrakillSandevistan
             // The clones are rewritten so that `original` keeps the untouched opcodes and operands
             // used to restore selected reads below.
             var rewritten = new List<CodeInstruction>(
-                ReplacePlayerArmamentTimeReads(original.ConvertAll(instruction => instruction.Clone())));
+                ReplacePlayerArmamentTimeReads(original.ConvertAll(instruction => new CodeInstruction(instruction))));
             var fixedDeltaTimeGetter = AccessTools.PropertyGetter(
                 typeof(Time), nameof(Time.fixedDeltaTime));
 

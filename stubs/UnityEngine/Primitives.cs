@@ -1,0 +1,91 @@
+// Stand-in for the Unity engine: the parts GameObject.CreatePrimitive gives a primitive (a mesh filter, a
+// mesh renderer and a collider), a renderer's bounds and a texture's pixels.
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine
+{
+    public partial class BoxCollider : Collider
+    {
+    }
+
+    public partial class SphereCollider : Collider
+    {
+    }
+
+    public partial class CapsuleCollider : Collider
+    {
+    }
+
+    public partial class MeshCollider : Collider
+    {
+    }
+
+    internal static class PrimitiveParts
+    {
+        [ModuleInitializer]
+        internal static void Register() => EngineDriver.PrimitiveCreated += Build;
+
+        private static void Build(GameObject go, PrimitiveType type)
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>(); break;
+            }
+        }
+    }
+
+    public partial class Renderer
+    {
+        /// <summary>World bounds of the mesh (its filter's, or a skinned renderer's), else a point at the transform.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                Mesh mesh = this is SkinnedMeshRenderer skinned ? skinned.sharedMesh : GetComponent<MeshFilter>()?.sharedMesh;
+                if (mesh == null)
+                {
+                    return new Bounds(transform.position, Vector3.zero);
+                }
+                return new Bounds(transform.TransformPoint(mesh.bounds.center), Vector3.Scale(mesh.bounds.size, transform.lossyScale));
+            }
+        }
+    }
+
+    public partial struct Bounds
+    {
+        public void Encapsulate(Bounds other)
+        {
+            Vector3 min = Vector3.Min(this.min, other.min);
+            Vector3 max = Vector3.Max(this.max, other.max);
+            center = (min + max) / 2f;
+            size = max - min;
+        }
+    }
+
+    public partial class Texture2D
+    {
+        private Color[] pixels;
+
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+
+        public Color[] GetPixels() => pixels != null ? (Color[])pixels.Clone() : new Color[width * height];
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // The net472 framework lacks this attribute; the compiler only needs it to exist.
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
