@@ -1,6 +1,7 @@
 // Example host for UltrakillSandevistan.dll: plays the loader's and the game's part. It builds a level
 // with the player, the main camera and two rockets, loads the plug-in through the loader stand-in, uses
-// the settings page as a player would, presses Y and drives frames until the energy runs out.
+// the settings page as a player would, presses Y and drives frames until the energy runs out. Then two
+// enemies with weapons, one designated for its own Sandevistan, inactive and active.
 using System;
 using System.IO;
 using System.Linq;
@@ -106,8 +107,80 @@ internal static class Program
         Console.WriteLine($"Refilled after 8 s, Y: active {SandevistanPlugin.IsActive}; the time-stop mod stops time:");
         The_Timestopper.Timestopper.StopTime();
         Console.WriteLine($"  active {SandevistanPlugin.IsActive}, timeScale {Time.timeScale}");
+        The_Timestopper.Timestopper.StartTime();
+        Enemies(plugin);
         Directory.Delete(root, true);
     }
+
+    /// <summary>
+    /// Two enemies walk to a far waypoint and attack every second with a weapon: the first spawns with
+    /// EnemySpawnChance 1, the second with 0. Inactive, active (with their projectiles), then deactivated.
+    /// </summary>
+    private static void Enemies(BaseUnityPlugin plugin)
+    {
+        Console.WriteLine("Enemies: the first spawns with EnemySpawnChance 1, the second with 0; both walk to a far waypoint and attack every second:");
+        var waypoint = new GameObject("Waypoint").transform;
+        waypoint.position = new Vector3(0f, 0f, 100000f);
+        SetEntry(plugin, "Enemies", "EnemySpawnChance", 1f);
+        Enemy designated = SpawnEnemy("Designated enemy", new Vector3(5f, 0f, 0f), waypoint);
+        EngineDriver.Step(1f / 60f);
+        SetEntry(plugin, "Enemies", "EnemySpawnChance", 0f);
+        Enemy plain = SpawnEnemy("Plain enemy", new Vector3(-5f, 0f, 0f), waypoint);
+        EngineDriver.Step(1f / 60f);
+        EngineDriver.Run(1f);
+        MeasureEnemies("Inactive", 2f, designated, plain);
+        Console.WriteLine("Pressing Y:");
+        EngineDriver.PressKey(KeyCode.Y);
+        EngineDriver.Run(0.5f);
+        MeasureEnemies("Active", 2f, designated, plain);
+        Projectile fast = designated.weapon.lastProjectile, slow = plain.weapon.lastProjectile;
+        Vector3 f = fast.transform.position, s = slow.transform.position;
+        EngineDriver.Run(2f);
+        Console.WriteLine($"  projectiles per real second: {designated.name}'s latest (boosted {Boosted(fast)}) {(fast.transform.position - f).magnitude / 2f:0.00}, {plain.name}'s (boosted {Boosted(slow)}) {(slow.transform.position - s).magnitude / 2f:0.00}");
+        Console.WriteLine("Pressing Y:");
+        EngineDriver.PressKey(KeyCode.Y);
+        EngineDriver.Step(1f / 60f);
+        var agent = designated.GetComponent<UnityEngine.AI.NavMeshAgent>();
+        var sinceAttack = (TimeSince)typeof(Enemy).GetField("sinceAttack", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(designated);
+        Console.WriteLine($"Restored: {designated.name} boosted {Boosted(designated)}, agent speed {agent.speed} / angular {agent.angularSpeed} / acceleration {agent.acceleration}, animator {designated.GetComponentInChildren<Animator>().speed}, colour {designated.GetComponent<MeshRenderer>().sharedMaterial.color}, trails {UnityEngine.Object.FindObjectsOfType<TrailRenderer>().Length}, its attack TimeSince on the world clock {(float)sinceAttack:0.00} s");
+        SetEntry(plugin, "Enemies", "EnemySandevistanEnabled", false);
+        EngineDriver.PressKey(KeyCode.Y);
+        EngineDriver.Step(1f / 60f);
+        Console.WriteLine($"EnemySandevistanEnabled off, Y: active {SandevistanPlugin.IsActive}, {designated.name} boosted {Boosted(designated)}");
+    }
+
+    private static Enemy SpawnEnemy(string name, Vector3 position, Transform waypoint)
+    {
+        GameObject go = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+        go.name = name;
+        go.transform.position = position;
+        go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { color = Color.white };
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        go.AddComponent<Animator>();
+        Enemy enemy = go.AddComponent<Enemy>();
+        enemy.target = waypoint;
+        enemy.weapon = go.AddComponent<EnemyWeapon>();
+        go.AddComponent<EnemyIdentifier>();
+        return enemy;
+    }
+
+    private static void MeasureEnemies(string label, float seconds, params Enemy[] enemies)
+    {
+        Vector3[] start = enemies.Select(e => e.transform.position).ToArray();
+        float[] clocks = enemies.Select(e => e.clock).ToArray();
+        EngineDriver.Run(seconds);
+        Console.WriteLine($"{label}: timeScale {Time.timeScale:0.###}, player clock x{SandevistanPlugin.PlayerDeltaFactor:0.###} of real time");
+        for (int i = 0; i < enemies.Length; i++)
+        {
+            Enemy e = enemies[i];
+            var agent = e.GetComponent<UnityEngine.AI.NavMeshAgent>();
+            Console.WriteLine($"  {e.name}: boosted {Boosted(e)}, its clock {(e.clock - clocks[i]) / seconds:0.000} s per real s, agent speed {agent.speed:0.##} / acceleration {agent.acceleration:0.##}, animator {e.GetComponentInChildren<Animator>().speed:0.##}, moves {(e.transform.position - start[i]).magnitude / seconds:0.00} per real s, colour {e.GetComponent<MeshRenderer>().sharedMaterial.color}");
+        }
+    }
+
+    // The boost is the plug-in's own (internal) component: the host finds it by name.
+    private static bool Boosted(Component c) => c.GetComponents<Component>().Any(x => x.GetType().Name == "SandevistanEnemyBoost");
 
     private static Grenade Rocket(string name, bool riding)
     {

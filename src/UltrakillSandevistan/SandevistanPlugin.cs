@@ -29,6 +29,11 @@ namespace UltrakillSandevistan
         /// </summary>
         private static readonly string[] WeaponTypes = { "Revolver", "Shotgun", "Nailgun", "RocketLauncher" };
 
+        /// <summary>
+        /// Game types whose code runs on a boosted enemy's clock: the enemies, their weapons and projectiles.
+        /// </summary>
+        private static readonly string[] EnemyTypes = { "Enemy", "EnemyWeapon", "Projectile" };
+
         private static ManualLogSource _log;
         private static SandevistanPlugin _instance;
         private static float _playerTime;
@@ -213,6 +218,20 @@ namespace UltrakillSandevistan
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "get_playerFixedDeltaTime"), postfix: Hook(nameof(Patches.OverrideTimestopperFixedDeltaTime)));
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "get_playerTimeScale"), postfix: Hook(nameof(Patches.OverrideTimestopperTimeScale)));
             count += PatchAll(GameMethods("SourceBhop.BhopMovement", "Update"), Hook(nameof(Patches.AllowSourceBhopUpdate)));
+            // Enemies: the roll at spawn, the base motion taken again after the game sets it, and their
+            // code on the designated enemy's own clock (Animator.speed too where the code reads it). The scope
+            // ends in a finalizer, so code that throws still gives the outer scope back.
+            count += PatchAll(GameMethods("EnemyIdentifier", "Start"), postfix: Hook(nameof(Patches.DesignateEnemyOnSpawn)));
+            count += PatchAll(GameMethods("Enemy", "SetSpeed"), postfix: Hook(nameof(Patches.RecaptureEnemyBaseMotion)));
+            MethodInfo animatorSpeed = AccessTools.PropertyGetter(typeof(Animator), nameof(Animator.speed));
+            foreach (MethodBase method in EnemyTypes.SelectMany(GameMethods).ToList())
+            {
+                bool readsAnimator = PatchProcessor.ReadMethodBody(method).Any(i => Equals(i.Value, animatorSpeed));
+                _harmony.Patch(method, Hook(nameof(Patches.EnterEnemyScope)), finalizer: Hook(nameof(Patches.ExitEnemyScope)),
+                    transpiler: Hook(readsAnimator ? nameof(Patches.ReplaceBoostedEnemyAnimatorSpeedReads) : nameof(Patches.ReplaceBoostedEnemyTimeReads)));
+                count++;
+            }
+            count += PatchAll(GameMethods("Projectile", "Start"), postfix: Hook(nameof(Patches.MarkEnemyProjectile)));
             return count;
         }
 
@@ -305,12 +324,14 @@ namespace UltrakillSandevistan
             IsActive = true;
             Time.timeScale = WorldTimeRatio;
             SandevistanPlayerVelocityScaler.SyncWorldUnits();
+            SandevistanEnemyBoost.RefreshDesignatedEnemies();
             LogInfo($"Sandevistan activated: world x{WorldTimeRatio:0.###}, player x{PlayerDeltaFactor:0.###}, energy {Energy:P0}.");
         }
 
         private static void Deactivate(string reason)
         {
             IsActive = false;
+            SandevistanEnemyBoost.ClearAll();
             // The game gets back the time scale it last asked for.
             Time.timeScale = _gameTimeScale;
             SandevistanPlayerVelocityScaler.SyncWorldUnits();

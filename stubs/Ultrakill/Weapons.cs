@@ -1,5 +1,5 @@
-// Stand-in for the game's code: a weapon, the punching arm (armament), the hook arm, the rocket and the
-// projectile. Plain bodies that read Time, TimeSince, Invoke and the Rigidbody as the game does.
+// Stand-in for the game's code: a weapon, the punching arm (armament), the hook arm, the rocket, an enemy
+// weapon and its projectile. Plain bodies that read Time, TimeSince, Invoke and the Rigidbody as the game does.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -107,8 +107,51 @@ public class Grenade : MonoBehaviour
     }
 }
 
+public class EnemyWeapon : MonoBehaviour
+{
+    public int shots;
+    public Projectile lastProjectile;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Fire()
+    {
+        shots++;
+        var go = new GameObject("Enemy projectile");
+        go.transform.position = transform.position;
+        go.transform.rotation = transform.rotation;
+        go.AddComponent<Rigidbody>().useGravity = false;
+        lastProjectile = go.AddComponent<Projectile>();
+        lastProjectile.sourceWeapon = gameObject;
+    }
+}
+
 public class Projectile : MonoBehaviour
 {
     public GameObject sourceWeapon;
     public bool playerBullet;
+    public float speed = 20f;
+    public float lifetime = 10f;
+    private Rigidbody rb;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() => rb = GetComponent<Rigidbody>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        lifetime -= Time.deltaTime;
+        if (lifetime <= 0f)
+        {
+            Destroy(gameObject);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FixedUpdate()
+    {
+        if (rb != null)
+        {
+            rb.velocity = transform.forward * speed;
+        }
+    }
 }
