@@ -1,5 +1,6 @@
 // Example host for Sandevistan.dll: builds a run as the game would, loads the plug-in through the
-// loader stand-in, presses its keys and prints what the ability changes.
+// loader stand-in, presses its keys and prints what the ability changes, then has the local player use the
+// equipment plug-in's equipment.
 using System;
 using System.IO;
 using System.Linq;
@@ -19,6 +20,8 @@ namespace SandevistanHost
     {
         private static CharacterBody player;
         private static CharacterBody monster;
+        private static CharacterBody beetle;
+        private static CharacterBody ally;
         private static Animator monsterAnimator;
         private static Camera sceneCam;
         private static AudioSource music;
@@ -31,6 +34,7 @@ namespace SandevistanHost
             Paths.SetRoot(Path.Combine(Path.GetTempPath(), "SandevistanHost-" + Guid.NewGuid().ToString("N")));
             BepInEx.Logging.Logger.Listener = line => Console.WriteLine("  log " + line);
             BuildRun();
+            PrepareEquipment();
             Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Sandevistan.dll"));
             EngineDriver.Run(0.5f);
             Show("before");
@@ -49,6 +53,53 @@ namespace SandevistanHost
             EngineDriver.PressKey(KeyCode.B);
             EngineDriver.Run(0.5f);
             Show("B, 0.5 s in");
+
+            EngineDriver.Run(6f);
+            UseEquipment();
+        }
+
+        /// <summary>The equipment plug-in's part: its config and icon are put in place before the load.</summary>
+        private static void PrepareEquipment()
+        {
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.larkfield.sandevistan.cfg"), "[Visuals]\nColor = Purple\n");
+            // A placeholder picture: the PNG signature and a header giving 64x64.
+            string icons = Directory.CreateDirectory(Path.Combine(Paths.PluginPath, "Sandevistan", "icons")).FullName;
+            File.WriteAllBytes(Path.Combine(icons, "sandy_icon.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 64, 0, 0, 0, 64, 8, 6, 0, 0, 0 });
+        }
+
+        /// <summary>The local player is handed the registered equipment and uses it with an ally and two monsters near.</summary>
+        private static void UseEquipment()
+        {
+            EquipmentDef def = EquipmentCatalog.GetEquipmentDef(EquipmentCatalog.FindEquipmentIndex("SANDEVISTAN"));
+            Console.WriteLine($"[equipment] \"{Language.GetString(def.nameToken)}\": {Language.GetString(def.descriptionToken)} | cooldown {def.cooldown} | icon {def.pickupIconSprite.texture.width}x{def.pickupIconSprite.texture.height} | option {RiskOfOptions.ModSettingsManager.Options[0].Entry.BoxedValue}");
+            var slot = player.gameObject.AddComponent<EquipmentSlot>();
+            slot.equipmentIndex = def.equipmentIndex;
+            ally = Body("Ally", TeamIndex.Player, new Vector3(2f, 0f, 0f));
+            monster.gameObject.AddComponent<SetStateOnHurt>();
+            beetle.gameObject.AddComponent<SetStateOnHurt>().canBeStunned = false;
+            Console.WriteLine("  used: " + slot.ExecuteIfReady());
+            float used = 0f;
+            foreach (float at in new[] { 0.1f, 0.3f, 0.5f, 1f, 3f, 6.05f, 6.6f })
+            {
+                EngineDriver.Run(at - used);
+                used = at;
+                ShowEquipment($"{at:0.00} s after use", slot);
+            }
+        }
+
+        private static void ShowEquipment(string when, EquipmentSlot slot)
+        {
+            string Buffs(CharacterBody b) =>
+                $"move {b.moveSpeed:0.00}{(b.HasBuff(RoR2Content.Buffs.CloakSpeed) ? " CloakSpeed" : "")}{(b.HasBuff(RoR2Content.Buffs.Slow80) ? " Slow80" : "")}" +
+                (b.GetComponent<SetStateOnHurt>() ? $" stun {b.GetComponent<SetStateOnHurt>().stunTimer:0.0} s" : "");
+            int ghosts = UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == "SandevistanGhost");
+            GUI.Drawn tint = GUI.DrawnThisFrame.FirstOrDefault(d => d.Image != null && d.Position.width == Screen.width && d.Position.height == Screen.height);
+            int streaks = GUI.DrawnThisFrame.Count(d => d.Image != null && d.Position.height == 4f);
+            Console.WriteLine($"[{when}]");
+            Console.WriteLine($"  player {Buffs(player)} | ally {Buffs(ally)} | Lemurian {Buffs(monster)} | Beetle {Buffs(beetle)}");
+            Console.WriteLine($"  ghosts {ghosts} | tint {(tint == null ? "none" : $"alpha {tint.Color.a:0.000} rgb ({tint.Color.r:0.0}, {tint.Color.g:0.0}, {tint.Color.b:0.0})")} | streaks {streaks} | cooldown {slot.cooldownTimer:0.0} s | GUI.color alpha {GUI.color.a:0.00}");
+            EngineDriver.Exceptions.ForEach(e => Console.WriteLine("  exception " + e));
+            EngineDriver.Exceptions.Clear();
         }
 
         private static void BuildRun()
@@ -82,7 +133,8 @@ namespace SandevistanHost
 
             monster = Body("Lemurian", TeamIndex.Monster, new Vector3(0f, 0f, 10f));
             monsterAnimator = monster.modelLocator.modelTransform.gameObject.AddComponent<Animator>();
-            Body("Beetle", TeamIndex.Monster, new Vector3(6f, 0f, 12f)).modelLocator.modelTransform.gameObject.AddComponent<Animator>();
+            beetle = Body("Beetle", TeamIndex.Monster, new Vector3(6f, 0f, 12f));
+            beetle.modelLocator.modelTransform.gameObject.AddComponent<Animator>();
 
             // A monster's fireball flying at the player: about 3 m away when V is pressed.
             var shot = new GameObject("Fireball");

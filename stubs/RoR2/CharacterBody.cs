@@ -51,10 +51,10 @@ namespace RoR2
 
         private void Start() => RecalculateStats();
 
-        /// <summary>Derives the live stats from the base values (the stand-in has no items or buffs).</summary>
+        /// <summary>Derives the live stats from the base values and the timed buffs (the stand-in has no items).</summary>
         public void RecalculateStats()
         {
-            moveSpeed = baseMoveSpeed;
+            moveSpeed = baseMoveSpeed * BuffMoveSpeedFactor();
             attackSpeed = baseAttackSpeed;
             acceleration = baseAcceleration;
         }

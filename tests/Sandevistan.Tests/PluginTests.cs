@@ -28,7 +28,7 @@ namespace Sandevistan.Tests
                 Assert.Contains("EnemyProjectileTimeScale = 1\n", file.Replace("\r", ""));
                 Assert.Equal(7, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Game.Guid)));
                 Assert.DoesNotContain("Error", Game.Log);
-                Assert.EndsWith("Клавиша активации: G", Game.Log);
+                Assert.Contains("Клавиша активации: G", Game.Log);
             }
         }
 

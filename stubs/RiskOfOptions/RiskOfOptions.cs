@@ -1,0 +1,42 @@
+// Stand-in for the mod library RiskOfOptions: the settings menu lists each option, and a choice made
+// there sets the config entry the option is bound to.
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using RiskOfOptions.Options;
+using UnityEngine;
+
+namespace RiskOfOptions
+{
+    public static class ModSettingsManager
+    {
+        /// <summary>The options the menu shows.</summary>
+        public static readonly List<ChoiceOption> Options = new List<ChoiceOption>();
+
+        static ModSettingsManager()
+        {
+            EngineDriver.Resetting += Options.Clear;
+        }
+
+        public static void AddOption(ChoiceOption option) => Options.Add(option);
+    }
+}
+
+namespace RiskOfOptions.Options
+{
+    /// <summary>A drop-down of the names of an enum entry's values.</summary>
+    public class ChoiceOption
+    {
+        public ChoiceOption(ConfigEntryBase configEntry)
+        {
+            Entry = configEntry;
+        }
+
+        public ConfigEntryBase Entry { get; }
+
+        public string[] Choices => Enum.GetNames(Entry.SettingType);
+
+        /// <summary>What the menu does when the player picks a choice.</summary>
+        public void Choose(string choice) => Entry.BoxedValue = Enum.Parse(Entry.SettingType, choice);
+    }
+}
