@@ -25,7 +25,7 @@ namespace SandevistanMod
         static AudioSource[] pool;
         static int next;
 
-        public static void Play(Kind kind, float volume, float pitch)
+        public static void Play(Kind kind, float volume = 1f, float pitch = 1f)
         {
             try
             {
