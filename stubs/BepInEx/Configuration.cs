@@ -33,58 +33,9 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         public abstract string ToDescriptionString();
-    }
-
-    public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public T MinValue { get; }
-
-        public T MaxValue { get; }
-
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
-    }
-
-    public sealed class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            AcceptableValues = acceptableValues;
-        }
-
-        public T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
     public class ConfigDescription
@@ -199,10 +150,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
@@ -238,9 +185,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
         {

@@ -7,14 +7,10 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = 63
+        Debug = 32
     }
 
     public static class Logger
@@ -46,13 +42,9 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
 

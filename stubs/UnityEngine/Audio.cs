@@ -14,8 +14,6 @@ namespace UnityEngine
 
         public int frequency { get; private set; } = 44100;
 
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             return new AudioClip
@@ -33,18 +31,10 @@ namespace UnityEngine
             System.Array.Copy(values, 0, data, offsetSamples * channels, Mathf.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            System.Array.Copy(data, offsetSamples * channels, values, 0, Mathf.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public partial class AudioSource : Behaviour
     {
-        private float startedAt = float.NegativeInfinity;
-
         /// <summary>Every clip this source was asked to play, for a host to read.</summary>
         public readonly List<AudioClip> Played = new List<AudioClip>();
 
@@ -54,58 +44,18 @@ namespace UnityEngine
 
         public float pitch { get; set; } = 1f;
 
-        public bool loop { get; set; }
-
         public bool playOnAwake { get; set; } = true;
-
-        public bool mute { get; set; }
 
         public bool ignoreListenerVolume { get; set; }
 
-        public bool ignoreListenerPause { get; set; }
-
         public float spatialBlend { get; set; }
-
-        public int priority { get; set; } = 128;
-
-        public float time => isPlaying ? (Time.time - startedAt) * pitch : 0f;
-
-        public bool isPlaying => clip != null && (loop || (Time.time - startedAt) * Mathf.Abs(pitch) < clip.length) && startedAt > float.NegativeInfinity;
 
         public void Play()
         {
-            startedAt = Time.time;
             if (clip != null)
             {
                 Played.Add(clip);
             }
-        }
-
-        public void Stop() => startedAt = float.NegativeInfinity;
-
-        public void Pause() => startedAt = float.NegativeInfinity;
-
-        public void PlayOneShot(AudioClip oneShot) => PlayOneShot(oneShot, 1f);
-
-        public void PlayOneShot(AudioClip oneShot, float volumeScale)
-        {
-            if (oneShot != null)
-            {
-                Played.Add(oneShot);
-            }
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            AudioSource source = go.AddComponent<AudioSource>();
-            source.clip = clip;
-            source.volume = volume;
-            source.Play();
-            Destroy(go, clip != null ? clip.length : 0f);
         }
     }
 
@@ -123,8 +73,6 @@ namespace UnityEngine
             get => volumeValue;
             set => volumeValue = value;
         }
-
-        public static bool pause { get; set; }
     }
 
     public partial class AudioLowPassFilter : Behaviour

@@ -41,14 +41,8 @@ namespace UnityEngine
         /// <summary>Exceptions thrown by messages and coroutines; the engine logs them and goes on.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        /// <summary>Receives every Debug line as it is written.</summary>
-        public static Action<string> LogListener;
-
         /// <summary>Lets other parts of the stand-in give a primitive its mesh or collider.</summary>
         public static Action<GameObject, PrimitiveType> PrimitiveCreated;
-
-        /// <summary>Runs after each fixed step (after FixedUpdate and the rigidbody step).</summary>
-        public static event Action FixedStepped;
 
         /// <summary>Runs at the start of the GUI phase of each frame.</summary>
         public static event Action BeforeGUI;
@@ -56,18 +50,8 @@ namespace UnityEngine
         /// <summary>Runs when the driver resets, so other stand-ins can clear their statics.</summary>
         public static event Action Resetting;
 
-        /// <summary>Presses a key: it is down (and held) during the next frame only.</summary>
+        /// <summary>Presses a key: it is down during the next frame only.</summary>
         public static void PressKey(KeyCode key) => pressed.Add(key);
-
-        public static void HoldKey(KeyCode key) => Input.Held.Add(key);
-
-        public static void ReleaseKey(KeyCode key)
-        {
-            if (Input.Held.Remove(key))
-            {
-                Input.Up.Add(key);
-            }
-        }
 
         /// <summary>Steps frames of the given real length until the seconds have passed.</summary>
         public static void Run(float realSeconds, float frameSeconds = 1f / 60f)
@@ -113,7 +97,6 @@ namespace UnityEngine
             Broadcast("OnGUI");
             RunCoroutines(c => c.Waiting is WaitForEndOfFrame);
             RunDestroys();
-            Input.Up.Clear();
         }
 
         private static void FixedStep()
@@ -133,7 +116,6 @@ namespace UnityEngine
                 {
                     body.Integrate(dt);
                 }
-                FixedStepped?.Invoke();
                 RunCoroutines(c => c.Waiting is WaitForFixedUpdate);
             }
             finally
@@ -175,8 +157,6 @@ namespace UnityEngine
             coroutines.Clear();
             pressed.Clear();
             Input.Down.Clear();
-            Input.Held.Clear();
-            Input.Up.Clear();
             fixedAccumulator = 0f;
             Time.Reset();
             SceneManager.Reset();
@@ -305,14 +285,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void SendToObject(GameObject go, string message)
-        {
-            foreach (Component c in go.GetComponents(typeof(Component)))
-            {
-                Send(c, message);
-            }
-        }
-
         internal static void Report(Exception e)
         {
             Exceptions.Add(e);
@@ -353,9 +325,6 @@ namespace UnityEngine
 
         internal static void CancelInvokes(MonoBehaviour owner, string method) =>
             invokes.RemoveAll(i => i.Owner == owner && (method == null || i.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            invokes.Any(i => i.Owner == owner && (method == null || i.Method == method));
 
         private static void RunInvokes()
         {

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill }
 
     public sealed class GUIStyleState
     {
@@ -49,20 +49,6 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label { get; set; } = new GUIStyle();
-
-        public GUIStyle box { get; set; } = new GUIStyle();
-
-        public GUIStyle button { get; set; } = new GUIStyle();
-    }
-
-    public sealed class GUIContent
-    {
-        public GUIContent(string text)
-        {
-            this.text = text;
-        }
-
-        public string text { get; set; }
     }
 
     public static class GUI
@@ -92,31 +78,15 @@ namespace UnityEngine
 
         public static Color color { get; set; } = Color.white;
 
-        public static Color contentColor { get; set; } = Color.white;
-
-        public static Color backgroundColor { get; set; } = Color.white;
-
-        public static int depth { get; set; }
-
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
-
         public static void Label(Rect position, string text, GUIStyle style) =>
-            DrawnThisFrame.Add(new Drawn { Position = position, Text = text, Color = color });
-
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content.text, style);
-
-        public static void Box(Rect position, string text) =>
             DrawnThisFrame.Add(new Drawn { Position = position, Text = text, Color = color });
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) =>
             DrawnThisFrame.Add(new Drawn { Position = position, Image = image, Color = color });
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) =>
-            DrawTexture(position, image, scaleMode);
     }
 
     public static class Screen
@@ -133,7 +103,5 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
 
         public static int height { get; set; } = 1080;
-
-        public static bool fullScreen { get; set; } = true;
     }
 }

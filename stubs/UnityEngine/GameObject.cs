@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Capsule = 1, Quad = 5 }
 
     public sealed partial class GameObject : Object
     {
@@ -15,27 +15,13 @@ namespace UnityEngine
         private bool activeSelfValue = true;
         private int layerValue;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             AddComponentInternal(typeof(Transform));
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform => (Transform)components[0];
-
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -49,8 +35,6 @@ namespace UnityEngine
 
         public bool activeInHierarchy =>
             !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public bool CompareTag(string other) => tag == other;
 
         public void SetActive(bool value)
         {
@@ -103,39 +87,18 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
 
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c && c.GetType().Name == type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && (!(component is Object o) || o);
-        }
-
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
 
         public Component[] GetComponents(Type type) => components.Where(c => c && type.IsInstanceOfType(c)).ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive) =>
-            GetComponentsInChildren(type, includeInactive).FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
@@ -161,15 +124,8 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
         public Component GetComponentInParent(Type type, bool includeInactive) =>
             GetComponentsInParent(type, includeInactive).FirstOrDefault();
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) =>
-            GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
 
         public Component[] GetComponentsInParent(Type type, bool includeInactive)
         {
@@ -184,17 +140,12 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static GameObject Find(string name) =>
-            FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             EngineDriver.PrimitiveCreated?.Invoke(go, type);
             return go;
         }
-
-        public void SendMessage(string methodName) => EngineDriver.SendToObject(this, methodName);
 
         internal override Object CloneObject() => EngineDriver.CloneHierarchy(this, null);
 
@@ -246,23 +197,11 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => owner.tag;
-            set => owner.tag = value;
-        }
-
         public bool CompareTag(string other) => owner.tag == other;
 
         public T GetComponent<T>() => owner.GetComponent<T>();
 
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-
-        public Component[] GetComponents(Type type) => owner.GetComponents(type);
 
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
 
@@ -272,17 +211,7 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
 
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => owner.GetComponentsInChildren(type, includeInactive);
-
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-
-        public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>();
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) => owner.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName) => owner.SendMessage(methodName);
 
         internal override Object CloneObject() => EngineDriver.CloneHierarchy(owner, this);
 

@@ -10,13 +10,7 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -41,8 +35,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => id;
 
         public override string ToString() => name + " (" + GetType().Name + ")";
 
@@ -144,16 +136,10 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
 
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
             Live.Where(o => !o.destroyed && type.IsInstanceOfType(o) && (includeInactive || IsActiveForFind(o))).ToArray();
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type, false).FirstOrDefault();
 
         private static bool IsActiveForFind(Object o)
         {
@@ -187,7 +173,5 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfType(type, true);
     }
 }

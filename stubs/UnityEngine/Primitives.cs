@@ -4,14 +4,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public partial class BoxCollider : Collider
-    {
-    }
-
-    public partial class SphereCollider : Collider
-    {
-    }
-
     public partial class CapsuleCollider : Collider
     {
     }
@@ -31,9 +23,7 @@ namespace UnityEngine
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 default: go.AddComponent<MeshCollider>(); break;
             }
         }
@@ -72,8 +62,6 @@ namespace UnityEngine
         private Color[] pixels;
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-
-        public Color[] GetPixels() => pixels != null ? (Color[])pixels.Clone() : new Color[width * height];
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: Quaternion with the engine's Euler order (Z, then X, then Y) and
-// Matrix4x4 for TRS transforms.
-using System;
+// the Matrix4x4 a camera keeps.
 
 namespace UnityEngine
 {
@@ -31,36 +30,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Rows of the rotation matrix give back the Z-X-Y angles.
-                Vector3 f = this * Vector3.forward;
-                Vector3 u = this * Vector3.up;
-                Vector3 r = this * Vector3.right;
-                float ex = Mathf.Asin(Mathf.Clamp(-f.y, -1f, 1f));
-                float ey;
-                float ez;
-                if (Mathf.Abs(f.y) < 0.9999f)
-                {
-                    ey = Mathf.Atan2(f.x, f.z);
-                    ez = Mathf.Atan2(r.y, u.y);
-                }
-                else
-                {
-                    ey = Mathf.Atan2(-r.z, r.x);
-                    ez = 0f;
-                }
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-
-        private static float Wrap(float angle) => Mathf.Repeat(angle, 360f);
 
         public static Quaternion Inverse(Quaternion q)
         {
@@ -132,8 +101,6 @@ namespace UnityEngine
             return n < 1e-12f ? identity : new Quaternion(x / n, y / n, z / n, w / n);
         }
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             float dot = Dot(a, b);
@@ -162,17 +129,6 @@ namespace UnityEngine
         {
             float angle = Angle(from, to);
             return angle == 0f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
-        }
-
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            Vector3 axis = Vector3.Cross(from, to);
-            float angle = Vector3.Angle(from, to);
-            if (axis.sqrMagnitude < 1e-10f)
-            {
-                axis = Mathf.Abs(from.x) < 0.9f ? Vector3.Cross(from, Vector3.right) : Vector3.Cross(from, Vector3.up);
-            }
-            return AngleAxis(angle, axis);
         }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -216,114 +172,6 @@ namespace UnityEngine
                 for (int i = 0; i < 4; i++)
                 {
                     result[i, i] = 1f;
-                }
-                return result;
-            }
-        }
-
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
-        {
-            var result = identity;
-            Vector3 r = rotation * new Vector3(scale.x, 0f, 0f);
-            Vector3 u = rotation * new Vector3(0f, scale.y, 0f);
-            Vector3 f = rotation * new Vector3(0f, 0f, scale.z);
-            result.SetColumn(0, r.x, r.y, r.z, 0f);
-            result.SetColumn(1, u.x, u.y, u.z, 0f);
-            result.SetColumn(2, f.x, f.y, f.z, 0f);
-            result.SetColumn(3, position.x, position.y, position.z, 1f);
-            return result;
-        }
-
-        private void SetColumn(int column, float a, float b, float c, float d)
-        {
-            this[0, column] = a;
-            this[1, column] = b;
-            this[2, column] = c;
-            this[3, column] = d;
-        }
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = this[3, 0] * p.x + this[3, 1] * p.y + this[3, 2] * p.z + this[3, 3];
-            Vector3 v = MultiplyPoint3x4(p);
-            return w != 0f && w != 1f ? v / w : v;
-        }
-
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
-            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
-            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
-            this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
-            this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
-
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var result = new Matrix4x4();
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 4; c++)
-                {
-                    float sum = 0f;
-                    for (int k = 0; k < 4; k++)
-                    {
-                        sum += a[r, k] * b[k, c];
-                    }
-                    result[r, c] = sum;
-                }
-            }
-            return result;
-        }
-
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                // Gauss-Jordan elimination on a copy.
-                var a = new double[4, 8];
-                for (int r = 0; r < 4; r++)
-                {
-                    for (int c = 0; c < 4; c++)
-                    {
-                        a[r, c] = this[r, c];
-                    }
-                    a[r, r + 4] = 1;
-                }
-                for (int col = 0; col < 4; col++)
-                {
-                    int pivot = col;
-                    for (int r = col + 1; r < 4; r++)
-                    {
-                        if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
-                    }
-                    if (Math.Abs(a[pivot, col]) < 1e-12)
-                    {
-                        return new Matrix4x4();
-                    }
-                    for (int c = 0; c < 8; c++)
-                    {
-                        double tmp = a[col, c];
-                        a[col, c] = a[pivot, c];
-                        a[pivot, c] = tmp;
-                    }
-                    double div = a[col, col];
-                    for (int c = 0; c < 8; c++) a[col, c] /= div;
-                    for (int r = 0; r < 4; r++)
-                    {
-                        if (r == col) continue;
-                        double factor = a[r, col];
-                        for (int c = 0; c < 8; c++) a[r, c] -= factor * a[col, c];
-                    }
-                }
-                var result = new Matrix4x4();
-                for (int r = 0; r < 4; r++)
-                {
-                    for (int c = 0; c < 4; c++)
-                    {
-                        result[r, c] = (float)a[r, c + 4];
-                    }
                 }
                 return result;
             }

@@ -5,11 +5,11 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1 }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public partial class Texture : Object
     {
@@ -105,25 +105,11 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set
-            {
-                keywords.Clear();
-                keywords.UnionWith(value);
-            }
-        }
-
         public bool HasProperty(string name) => properties.ContainsKey(name) || name == "_Color" || name == "_MainTex";
 
         public void SetFloat(string name, float value) => properties[name] = value;
 
-        public float GetFloat(string name) => properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
-
         public void SetInt(string name, int value) => properties[name] = (float)value;
-
-        public int GetInt(string name) => (int)GetFloat(name);
 
         public void SetColor(string name, Color value) => properties[name] = value;
 
@@ -133,13 +119,9 @@ namespace UnityEngine
 
         public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? v as Texture : null;
 
-        public void SetVector(string name, Vector4 value) => properties[name] = value;
-
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public partial class Mesh : Object
@@ -151,10 +133,6 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
 
         public Vector2[] uv { get; set; } = new Vector2[0];
-
-        public Color[] colors { get; set; } = new Color[0];
-
-        public int vertexCount => vertices.Length;
 
         public int subMeshCount
         {
@@ -182,19 +160,6 @@ namespace UnityEngine
         {
             subMeshCount = Mathf.Max(subMeshCount, submesh + 1);
             submeshes[submesh] = (int[])triangles.Clone();
-        }
-
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-
-        public void Clear()
-        {
-            vertices = new Vector3[0];
-            normals = new Vector3[0];
-            uv = new Vector2[0];
-            submeshes.Clear();
-            submeshes.Add(new int[0]);
         }
 
         public Bounds bounds { get; private set; }
@@ -268,8 +233,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
-
         public int sortingOrder { get; set; }
 
         public Material[] sharedMaterials
@@ -305,12 +268,6 @@ namespace UnityEngine
                 shared = (Material[])(value ?? new Material[0]).Clone();
                 instanced = true;
             }
-        }
-
-        public Material material
-        {
-            get => materials.FirstOrDefault();
-            set => materials = new[] { value };
         }
     }
 
@@ -377,15 +334,11 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, Nothing = 4 }
 
     public partial class Camera : Behaviour
     {
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
-
-        public static Camera current => main;
-
-        public static Camera[] allCameras => FindObjectsOfType<Camera>();
 
         public float fieldOfView { get; set; } = 60f;
 
@@ -436,23 +389,6 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-
         public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
-        public static int NameToLayer(string layerName)
-        {
-            int index = System.Array.IndexOf(names, layerName);
-            return index >= 0 ? index : -1;
-        }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
-
-        public static int GetMask(params string[] layerNames) =>
-            layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | (1 << l));
     }
 }

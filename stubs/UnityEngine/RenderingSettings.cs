@@ -2,15 +2,15 @@
 // switches (UnityEngine.Rendering) and mesh building. No renderer: each keeps the values it is given.
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
+    public enum LightProbeUsage { Off, BlendProbes }
 
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum BlendMode { One = 1, SrcAlpha = 5 }
 
-    public enum CullMode { Off, Front, Back }
+    public enum CullMode { Off, Front }
 }
 
 namespace UnityEngine

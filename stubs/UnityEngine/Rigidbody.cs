@@ -4,8 +4,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-
     public static partial class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -25,31 +23,9 @@ namespace UnityEngine
 
         public float drag { get; set; }
 
-        public float angularDrag { get; set; } = 0.05f;
-
         public bool useGravity { get; set; } = true;
 
         public bool isKinematic { get; set; }
-
-        public bool detectCollisions { get; set; } = true;
-
-        public RigidbodyInterpolation interpolation { get; set; }
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
-        public void MovePosition(Vector3 target) => transform.position = target;
-
-        public void MoveRotation(Quaternion target) => transform.rotation = target;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
 
@@ -101,16 +77,6 @@ namespace UnityEngine
         public void AddRelativeTorque(Vector3 torque) => AddRelativeTorque(torque, ForceMode.Force);
 
         public void AddRelativeTorque(Vector3 torque, ForceMode mode) => AddTorque(transform.TransformDirection(torque), mode);
-
-        public void Sleep()
-        {
-        }
-
-        public void WakeUp()
-        {
-        }
-
-        public bool IsSleeping() => false;
 
         /// <summary>One fixed step of the plain integration the stand-in does.</summary>
         internal void Integrate(float dt)

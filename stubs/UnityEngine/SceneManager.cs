@@ -16,36 +16,11 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-
-        public void RemoveAllListeners() => listeners.Clear();
-
-        public int GetPersistentEventCount() => 0;
-
         public void Invoke()
         {
             foreach (UnityAction listener in listeners.ToArray())
             {
                 listener();
-            }
-        }
-    }
-
-    public class UnityEvent<T0>
-    {
-        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-
-        public void RemoveAllListeners() => listeners.Clear();
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> listener in listeners.ToArray())
-            {
-                listener(arg0);
             }
         }
     }
@@ -55,19 +30,13 @@ namespace UnityEngine.SceneManagement
 {
     using UnityEngine.Events;
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         public string name { get; internal set; }
 
         public int buildIndex { get; internal set; }
-
-        public bool isLoaded => true;
-
-        public bool IsValid() => name != null;
-
-        public int handle => buildIndex;
     }
 
     public static class SceneManager
@@ -79,10 +48,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
 
         public static event UnityAction<Scene, Scene> activeSceneChanged;
-
-        public static Scene GetActiveScene() => active;
-
-        public static int sceneCount => 1;
 
         internal static void Raise(Scene previous, Scene next)
         {

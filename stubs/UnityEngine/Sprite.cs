@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public bool flipX { get; set; }
 
-        public bool flipY { get; set; }
-
         /// <summary>World bounds of the sprite under the transform's position and scale.</summary>
         public new Bounds bounds
         {

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: TrailRenderer and Gradient. No renderer: they keep the values the code sets.
 namespace UnityEngine
 {
-    public enum LineAlignment { View = 0, TransformZ = 1 }
+    public enum LineAlignment { View = 0 }
 
     public struct GradientColorKey
     {

@@ -67,7 +67,7 @@ namespace UltrakillSandevistan.Tests
     public sealed class EnemyJobTests : EnemyLevelTest
     {
         [Fact]
-        public void Each_spawn_rolls_once_against_the_chance_and_the_switch_turns_every_boost_off()
+        public void EachSpawnRollsOnceAgainstTheChanceAndTheSwitchTurnsEveryBoostOff()
         {
             Start();
             Enemy always = Spawn(1f), never = Spawn(0f);
@@ -93,7 +93,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void A_designated_enemy_is_boosted_while_active_and_restored_on_deactivation_or_destruction()
+        public void ADesignatedEnemyIsBoostedWhileActiveAndRestoredOnDeactivationOrDestruction()
         {
             Start();
             Enemy fast = Spawn(1f), slow = Spawn(0f, 0f, 10f);
@@ -135,7 +135,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Boosted_enemy_code_times_waits_invokes_and_moves_on_its_own_clock()
+        public void BoostedEnemyCodeTimesWaitsInvokesAndMovesOnItsOwnClock()
         {
             Start();
             Enemy fast = Spawn(1f), slow = Spawn(0f, 0f, 10f);
@@ -168,7 +168,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void A_boosted_weapon_projectile_inherits_the_boost_and_a_player_bullet_never_does()
+        public void ABoostedWeaponProjectileInheritsTheBoostAndAPlayerBulletNeverDoes()
         {
             Start();
             Enemy fast = Spawn(1f), slow = Spawn(0f, 0f, 50f);
@@ -201,7 +201,7 @@ namespace UltrakillSandevistan.Tests
     public sealed class EnemyRuleTests : EnemyLevelTest
     {
         [Fact]
-        public void Factor_is_the_enemy_rate_against_the_world_ratio_and_acceleration_scales_by_its_square()
+        public void FactorIsTheEnemyRateAgainstTheWorldRatioAndAccelerationScalesByItsSquare()
         {
             Start(0.25f, 0.5f);
             Entry("EnemyPlayerClockMultiplier").BoxedValue = 2f;
@@ -222,7 +222,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Extra_gravity_acts_only_on_an_airborne_boosted_enemy_without_custom_gravity()
+        public void ExtraGravityActsOnlyOnAnAirborneBoostedEnemyWithoutCustomGravity()
         {
             Start();
             Press();
@@ -240,7 +240,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Time_since_fields_are_rebased_to_the_world_clock_on_restore()
+        public void TimeSinceFieldsAreRebasedToTheWorldClockOnRestore()
         {
             Start();
             Enemy enemy = Spawn(1f);
@@ -254,7 +254,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void A_hit_cancels_the_pending_invoke_on_a_boosted_and_an_unboosted_enemy()
+        public void AHitCancelsThePendingInvokeOnABoostedAndAnUnboostedEnemy()
         {
             Start();
             Enemy fast = Spawn(1f), slow = Spawn(0f);
@@ -269,7 +269,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Nested_enemy_scopes_each_run_on_their_own_boost_and_give_the_outer_one_back()
+        public void NestedEnemyScopesEachRunOnTheirOwnBoostAndGiveTheOuterOneBack()
         {
             Start();
             Enemy fast = Spawn(1f), slow = Spawn(0f, 0f, 10f);
@@ -292,7 +292,7 @@ namespace UltrakillSandevistan.Tests
         [InlineData(11.9f, false, true)]
         [InlineData(12.1f, false, false)]
         [InlineData(1f, true, false)]
-        public void A_stray_projectile_inherits_from_a_boosted_enemy_within_12_units_unless_it_is_the_player_bullet(float distance, bool playerBullet, bool boosted)
+        public void AStrayProjectileInheritsFromABoostedEnemyWithin12UnitsUnlessItIsThePlayerBullet(float distance, bool playerBullet, bool boosted)
         {
             Start();
             Enemy enemy = Spawn(1f);

@@ -91,7 +91,7 @@ namespace UltrakillSandevistan.Tests
     public sealed class JobTests : LevelTest
     {
         [Fact]
-        public void Loader_starts_the_plugin_with_config_page_hooks_filter_and_load_line()
+        public void LoaderStartsThePluginWithConfigPageHooksFilterAndLoadLine()
         {
             var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             Load();
@@ -110,7 +110,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Y_toggles_the_clocks_and_an_empty_reserve_deactivates_and_locks_until_refilled()
+        public void YTogglesTheClocksAndAnEmptyReserveDeactivatesAndLocksUntilRefilled()
         {
             Load();
             Press();
@@ -139,7 +139,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Player_code_times_waits_and_invokes_on_the_player_clock_and_the_anti_hp_on_world_time()
+        public void PlayerCodeTimesWaitsAndInvokesOnThePlayerClockAndTheAntiHpOnWorldTime()
         {
             NewMovement player = Player();
             Revolver revolver = player.gameObject.AddComponent<Revolver>();
@@ -173,7 +173,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Player_velocity_is_in_player_units_in_player_code_and_moves_at_the_player_rate()
+        public void PlayerVelocityIsInPlayerUnitsInPlayerCodeAndMovesAtThePlayerRate()
         {
             NewMovement player = Player();
             player.movementDirection = Vector3.right;
@@ -196,7 +196,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Jump_wall_jump_and_gravity_follow_their_entries_and_are_put_back()
+        public void JumpWallJumpAndGravityFollowTheirEntriesAndArePutBack()
         {
             NewMovement player = Player();
             CustomGravity gravity = player.GetComponent<CustomGravity>();
@@ -216,7 +216,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void The_ridden_rocket_flies_at_the_player_pace_and_others_at_the_world_pace()
+        public void TheRiddenRocketFliesAtThePlayerPaceAndOthersAtTheWorldPace()
         {
             Grenade Rocket(bool riding)
             {
@@ -239,7 +239,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Game_time_writes_are_reasserted_and_the_other_mods_yield_to_or_follow_sandevistan()
+        public void GameTimeWritesAreReassertedAndTheOtherModsYieldToOrFollowSandevistan()
         {
             Assert.NotNull(typeof(The_Timestopper.Timestopper).Assembly);
             TimeController controller = new GameObject("TimeController").AddComponent<TimeController>();
@@ -265,7 +265,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void The_settings_page_and_the_config_follow_each_other()
+        public void TheSettingsPageAndTheConfigFollowEachOther()
         {
             Load();
             PageSetting("ToggleKey").SetValue(KeyCode.U);
@@ -290,7 +290,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void The_filter_tints_the_main_camera_while_active_with_the_intro_boost()
+        public void TheFilterTintsTheMainCameraWhileActiveWithTheIntroBoost()
         {
             var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             Load();
@@ -340,7 +340,7 @@ namespace UltrakillSandevistan.Tests
 
         [Theory]
         [MemberData(nameof(Rewrites))]
-        public void Each_transpiler_rewrites_its_calls_and_counts_them(Type type, string methodName, string transpiler, string[] expected, int timeCalls, int forceCalls, int preserved)
+        public void EachTranspilerRewritesItsCallsAndCountsThem(Type type, string methodName, string transpiler, string[] expected, int timeCalls, int forceCalls, int preserved)
         {
             MethodInfo method = AccessTools.Method(type, methodName);
             MethodBase target = typeof(IEnumerator).IsAssignableFrom(method.ReturnType) ? AccessTools.EnumeratorMoveNext(method) : method;
@@ -360,7 +360,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Player_forces_scale_once_for_impulses_and_squared_for_forces()
+        public void PlayerForcesScaleOnceForImpulsesAndSquaredForForces()
         {
             Load();
             Press();
@@ -374,7 +374,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void The_speedometer_read_is_put_back_when_it_throws()
+        public void TheSpeedometerReadIsPutBackWhenItThrows()
         {
             NewMovement player = Player();
             player.movementDirection = Vector3.right;
@@ -390,7 +390,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void The_key_sync_throws_on_an_unknown_key_and_the_plugin_syncs_page_keys_only()
+        public void TheKeySyncThrowsOnAnUnknownKeyAndThePluginSyncsPageKeysOnly()
         {
             Load();
             Assert.Throws<ArgumentOutOfRangeException>(() => SandevistanSettingsModule.SyncFromBepInEx("NoSuchSetting", 1f));
@@ -399,7 +399,7 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
-        public void Configure_turns_invalid_scales_into_one()
+        public void ConfigureTurnsInvalidScalesIntoOne()
         {
             NewMovementPatch.Configure(float.NaN, float.PositiveInfinity, -2f);
             Assert.Equal(new[] { 1f, 1f, 1f }, new[] { NewMovementPatch.JumpPowerScale, NewMovementPatch.WallJumpPowerScale, NewMovementPatch.GravityScale });
