@@ -57,7 +57,7 @@ namespace SandevistanModHost
             Console.WriteLine($"GetText: 'Sandevistan' -> '{table.GetText("Sandevistan", Language.DE)}', 'Dash' -> '{table.GetText("Dash", Language.DE)}'");
 
             var one = Slime(handler, list, 1, -5f, 0f, "Dash", "Sandevistan", "Grenade");
-            var two = Slime(handler, list, 2, 30f, 2f, "Dash", "Invisibility", "Grenade");
+            var two = Slime(handler, list, 2, 30f, 2f, "Dash", "Sandevistan", "Grenade");
             var sande = one.GetComponentsInChildren<InstantAbility>().First(a => a.name.StartsWith("Sandevistan"));
             Console.WriteLine($"player 1 equips {sande.name}, cooldown {sande.GetCooldown()} s from the round start");
 
@@ -114,10 +114,21 @@ namespace SandevistanModHost
             }
 
             Console.WriteLine("sounds: " + string.Join(", ", AudioPool().SelectMany(s => s.Played).Select(c => c.name).Distinct()));
-            Console.WriteLine("level exit:");
+            // player two casts it too; the level exit ends it, and the crate's slow-down with it
+            handler.GetPlayer(2).Inputs.abilityButton2_DOWN_THIS_FRAME = true;
+            EngineDriver.Step(Tick);
+            Console.WriteLine($"player 2 casts Sandevistan: the crate covers {Covered(bodies[3], 1f):F2} in 1 s");
             Updater.PreLevelLoad();
+            Console.WriteLine($"level exit: the crate covers {Covered(bodies[3], 1f):F2} in 1 s");
             EngineDriver.LoadScene("Level 2");
             Console.WriteLine($"lists after the load: '{list.name}' = {Names(list)}");
+        }
+
+        private static float Covered(Component body, float seconds)
+        {
+            var from = body.transform.position;
+            EngineDriver.Run(seconds, Tick);
+            return (body.transform.position - from).magnitude;
         }
 
         private static string Names(NamedSpriteList list) => string.Join(", ", list.sprites.Select(s => s.name));

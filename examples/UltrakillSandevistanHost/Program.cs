@@ -19,7 +19,7 @@ internal static class Program
     private static HookArm hookArm;
     private static Speedometer speedometer;
     private static Grenade ridden, other;
-    private static SourceBhop.BhopMovement bhop;
+    private static SourceBhop bhop;
 
     private static void Main()
     {
@@ -46,7 +46,7 @@ internal static class Program
         ridden = Rocket("Ridden rocket", true);
         other = Rocket("Other rocket", false);
         var timeController = new GameObject("TimeController").AddComponent<TimeController>();
-        bhop = new GameObject("Bhop").AddComponent<SourceBhop.BhopMovement>();
+        bhop = new GameObject("Bhop").AddComponent<SourceBhop>();
 
         // The two other mods are loaded before the plug-in, so it hooks them.
         Console.WriteLine("Other mods loaded: " + typeof(The_Timestopper.Timestopper).Assembly.GetName().Name);

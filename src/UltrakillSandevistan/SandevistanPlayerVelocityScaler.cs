@@ -27,7 +27,8 @@ namespace UltrakillSandevistan
             if (component == null) return false;
             if (_depth++ == 0)
             {
-                _scopeFactor = SandevistanPlugin.PlayerToWorldSpeedFactor;
+                // The factor the stored velocity is in: a changed ratio is taken at the next sync.
+                _scopeFactor = _appliedFactor;
                 _scopeBody = component.GetComponent<Rigidbody>();
                 if (_scopeBody != null) _scopeBody.velocity /= _scopeFactor;
             }
@@ -77,7 +78,7 @@ namespace UltrakillSandevistan
         /// </summary>
         private static Vector3 Scale(Vector3 force, ForceMode mode)
         {
-            float factor = SandevistanPlugin.PlayerToWorldSpeedFactor;
+            float factor = _appliedFactor;
             return mode == ForceMode.Impulse || mode == ForceMode.VelocityChange ? force * factor : force * factor * factor;
         }
 

@@ -27,7 +27,7 @@ namespace UltrakillSandevistan
         /// <summary>
         /// Game types whose code the weapon clock rewrite goes onto. Missing ones are skipped.
         /// </summary>
-        private static readonly string[] WeaponTypes = { "Revolver", "Shotgun", "Nailgun", "RocketLauncher" };
+        private static readonly string[] WeaponTypes = { "Revolver" };
 
         /// <summary>
         /// Game types whose code runs on a boosted enemy's clock: the enemies, their weapons and projectiles.
@@ -217,7 +217,7 @@ namespace UltrakillSandevistan
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "get_playerDeltaTime"), postfix: Hook(nameof(Patches.OverrideTimestopperDeltaTime)));
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "get_playerFixedDeltaTime"), postfix: Hook(nameof(Patches.OverrideTimestopperFixedDeltaTime)));
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "get_playerTimeScale"), postfix: Hook(nameof(Patches.OverrideTimestopperTimeScale)));
-            count += PatchAll(GameMethods("SourceBhop.BhopMovement", "Update"), Hook(nameof(Patches.AllowSourceBhopUpdate)));
+            count += PatchAll(GameMethods("SourceBhop", "Update"), Hook(nameof(Patches.AllowSourceBhopUpdate)));
             // Enemies: the roll at spawn, the base motion taken again after the game sets it, and their
             // code on the designated enemy's own clock (Animator.speed too where the code reads it). The scope
             // ends in a finalizer, so code that throws still gives the outer scope back.

@@ -80,13 +80,6 @@ namespace BoplFixedMath
             this.y = y;
         }
 
-        public static readonly Vec2 zero = new Vec2(Fix.Zero, Fix.Zero);
         public static readonly Vec2 down = new Vec2(Fix.Zero, -Fix.One);
-
-        public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
-
-        public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
-
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 }

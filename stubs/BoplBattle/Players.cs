@@ -46,7 +46,7 @@ public class PlayerHandler : MonoBehaviour
     public Player GetPlayer(int id) => players.Find(p => p.Id == id);
 }
 
-public enum CauseOfDeath { None, Other }
+public enum CauseOfDeath { None }
 
 public class SlimeController : MonoBehaviour
 {

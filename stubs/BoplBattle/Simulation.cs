@@ -130,7 +130,6 @@ public struct PhysicsParent
 public struct RaycastInformation
 {
     public Vec2 nearPos;
-    public Fix nearDist;
     public PhysicsParent pp;
 
     public static implicit operator bool(RaycastInformation info) => info.pp.fixTrans != null;
@@ -174,7 +173,6 @@ public class DetPhysics
                         info = new RaycastInformation
                         {
                             nearPos = new Vec2((Fix)(ox + dx / n * t), (Fix)(oy + dy / n * t)),
-                            nearDist = (Fix)t,
                             pp = new PhysicsParent { fixTrans = rect }
                         };
                     }

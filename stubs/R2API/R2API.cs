@@ -9,10 +9,7 @@ namespace R2API
     {
         public ItemDisplayRuleDict(params ItemDisplayRule[] defaultRules)
         {
-            DefaultRules = defaultRules ?? new ItemDisplayRule[0];
         }
-
-        public ItemDisplayRule[] DefaultRules { get; }
     }
 
     public class CustomEquipment
@@ -20,12 +17,9 @@ namespace R2API
         public CustomEquipment(EquipmentDef equipmentDef, ItemDisplayRuleDict itemDisplayRules)
         {
             EquipmentDef = equipmentDef;
-            ItemDisplayRules = itemDisplayRules;
         }
 
         public EquipmentDef EquipmentDef { get; }
-
-        public ItemDisplayRuleDict ItemDisplayRules { get; }
     }
 
     public static class ItemAPI

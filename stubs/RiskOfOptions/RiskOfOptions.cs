@@ -34,8 +34,6 @@ namespace RiskOfOptions.Options
 
         public ConfigEntryBase Entry { get; }
 
-        public string[] Choices => Enum.GetNames(Entry.SettingType);
-
         /// <summary>What the menu does when the player picks a choice.</summary>
         public void Choose(string choice) => Entry.BoxedValue = Enum.Parse(Entry.SettingType, choice);
     }

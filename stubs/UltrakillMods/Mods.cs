@@ -44,16 +44,14 @@ namespace The_Timestopper
     }
 }
 
-namespace SourceBhop
+// Named as the plug-in's AllowSourceBhopUpdate hook names it.
+public class SourceBhop : MonoBehaviour
 {
-    public class BhopMovement : MonoBehaviour
-    {
-        public int updates;
+    public int updates;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Update()
-        {
-            updates++;
-        }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        updates++;
     }
 }

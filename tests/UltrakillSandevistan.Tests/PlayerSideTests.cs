@@ -243,7 +243,7 @@ namespace UltrakillSandevistan.Tests
         {
             Assert.NotNull(typeof(The_Timestopper.Timestopper).Assembly);
             TimeController controller = new GameObject("TimeController").AddComponent<TimeController>();
-            SourceBhop.BhopMovement bhop = new GameObject("Bhop").AddComponent<SourceBhop.BhopMovement>();
+            SourceBhop bhop = new GameObject("Bhop").AddComponent<SourceBhop>();
             Load();
             Press();
             controller.SlowDown(0.5f);
