@@ -37,10 +37,6 @@ namespace BoplFixedMath
 
         public static Fix operator /(Fix a, Fix b) => new Fix((long)((decimal)a.raw * (decimal)Scale / b.raw));
 
-        public static bool operator ==(Fix a, Fix b) => a.raw == b.raw;
-
-        public static bool operator !=(Fix a, Fix b) => a.raw != b.raw;
-
         public static bool operator <(Fix a, Fix b) => a.raw < b.raw;
 
         public static bool operator >(Fix a, Fix b) => a.raw > b.raw;

@@ -6,53 +6,30 @@ using UnityEngine;
 
 namespace ThornClient.Core
 {
-    public enum ModuleCategory { General, Movement, Combat, Visuals }
+    public enum ModuleCategory { General }
 
     public abstract class Module
     {
         /// <summary>Every module made, in order, for the menu to show.</summary>
         public static readonly List<Module> All = new List<Module>();
 
-        private readonly List<SettingGroup> groups = new List<SettingGroup>();
         private readonly List<Setting> settings = new List<Setting>();
 
         protected Module(string id, string name, string description, ModuleCategory category, KeyCode keybind, KeyCode secondaryKeybind, bool enabledByDefault, bool hidden)
         {
-            Id = id;
             Name = name;
-            Description = description;
-            Category = category;
-            Keybind = keybind;
-            Enabled = enabledByDefault;
-            Hidden = hidden;
             All.Add(this);
         }
 
-        public string Id { get; }
-
         public string Name { get; }
 
-        public string Description { get; }
-
-        public ModuleCategory Category { get; }
-
-        public KeyCode Keybind { get; set; }
-
-        public bool Enabled { get; set; }
-
-        public bool Hidden { get; }
-
         public virtual string[] Tags => new string[0];
-
-        public IReadOnlyList<SettingGroup> Groups => groups;
 
         public IReadOnlyList<Setting> Settings => settings;
 
         protected SettingGroup CreateGroup(string id, string name, string description)
         {
-            var group = new SettingGroup(id, name, description);
-            groups.Add(group);
-            return group;
+            return new SettingGroup(id, name, description);
         }
 
         protected Setting<T> CreateSetting<T>(string id, string name, string description, T defaultValue, SettingGroup parent)

@@ -14,16 +14,10 @@ namespace ThornClient.Core.ConfigurableElements
     {
         public SettingGroup(string id, string name, string description)
         {
-            Id = id;
             Name = name;
-            Description = description;
         }
 
-        public string Id { get; }
-
         public string Name { get; }
-
-        public string Description { get; }
     }
 
     public abstract class Setting
@@ -31,14 +25,11 @@ namespace ThornClient.Core.ConfigurableElements
         protected Setting(string key, string name, string description, SettingGroup group)
         {
             Key = key;
-            Name = name;
             Description = description;
             Group = group;
         }
 
         public string Key { get; }
-
-        public string Name { get; }
 
         public string Description { get; }
 
@@ -59,12 +50,10 @@ namespace ThornClient.Core.ConfigurableElements
         public Setting(string key, string name, string description, T defaultValue, SettingGroup group)
             : base(key, name, description, group)
         {
-            DefaultValue = value = defaultValue;
+            value = defaultValue;
         }
 
         public event Action<T> OnValueChanged;
-
-        public T DefaultValue { get; }
 
         public T Value
         {
