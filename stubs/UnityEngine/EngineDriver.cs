@@ -30,6 +30,7 @@ namespace UnityEngine
         }
 
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> orderCache = new Dictionary<Type, int>();
         private static readonly HashSet<Component> awoken = new HashSet<Component>();
         private static readonly HashSet<Component> started = new HashSet<Component>();
         private static readonly List<PendingDestroy> destroyQueue = new List<PendingDestroy>();
@@ -40,9 +41,6 @@ namespace UnityEngine
 
         /// <summary>Exceptions thrown by messages and coroutines; the engine logs them and goes on.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
-
-        /// <summary>Lets other parts of the stand-in give a primitive its mesh or collider.</summary>
-        public static Action<GameObject, PrimitiveType> PrimitiveCreated;
 
         /// <summary>Runs at the start of the GUI phase of each frame.</summary>
         public static event Action BeforeGUI;
@@ -291,7 +289,15 @@ namespace UnityEngine
             Debug.LogException(e);
         }
 
-        private static int OrderOf(Type type) => type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        private static int OrderOf(Type type)
+        {
+            if (!orderCache.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+                orderCache[type] = order;
+            }
+            return order;
+        }
 
         private static IEnumerable<MonoBehaviour> ActiveBehaviours() =>
             Object.Live.OfType<MonoBehaviour>().Where(b => b && b.isActiveAndEnabled).OrderBy(b => OrderOf(b.GetType())).ToArray();

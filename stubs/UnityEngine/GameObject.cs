@@ -142,8 +142,18 @@ namespace UnityEngine
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
+            // The parts a primitive comes with: a mesh filter, a mesh renderer and a collider.
             var go = new GameObject(type.ToString());
-            EngineDriver.PrimitiveCreated?.Invoke(go, type);
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Capsule)
+            {
+                go.AddComponent<CapsuleCollider>();
+            }
+            else
+            {
+                go.AddComponent<MeshCollider>();
+            }
             return go;
         }
 

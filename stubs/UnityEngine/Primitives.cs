@@ -1,7 +1,5 @@
-// Stand-in for the Unity engine: the parts GameObject.CreatePrimitive gives a primitive (a mesh filter, a
-// mesh renderer and a collider), a renderer's bounds and a texture's pixels.
-using System.Runtime.CompilerServices;
-
+// Stand-in for the Unity engine: the colliders GameObject.CreatePrimitive gives a primitive, a renderer's
+// bounds and a texture's pixels.
 namespace UnityEngine
 {
     public partial class CapsuleCollider : Collider
@@ -10,23 +8,6 @@ namespace UnityEngine
 
     public partial class MeshCollider : Collider
     {
-    }
-
-    internal static class PrimitiveParts
-    {
-        [ModuleInitializer]
-        internal static void Register() => EngineDriver.PrimitiveCreated += Build;
-
-        private static void Build(GameObject go, PrimitiveType type)
-        {
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>(); break;
-            }
-        }
     }
 
     public partial class Renderer
@@ -66,14 +47,5 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    // The net472 framework lacks this attribute; the compiler only needs it to exist.
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
     }
 }
