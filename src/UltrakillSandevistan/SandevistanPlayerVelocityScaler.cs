@@ -1,4 +1,5 @@
 using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 
 namespace UltrakillSandevistan
@@ -15,6 +16,7 @@ namespace UltrakillSandevistan
         private static Rigidbody _scopeBody;
         private static float _scopeFactor = 1f;
         private static float _appliedFactor = 1f;
+        private static readonly FieldInfo GravityField = AccessTools.Field(typeof(CustomGravity), "_gravity");
 
         public static bool HasPlayerCodeScope => _depth > 0;
 
@@ -63,6 +65,18 @@ namespace UltrakillSandevistan
             Rigidbody body = player != null ? player.GetComponent<Rigidbody>() : null;
             if (body != null) body.velocity *= factor / _appliedFactor;
             _appliedFactor = factor;
+        }
+
+        /// <summary>
+        /// After a CustomGravity step: the player's own gravity is not player code and acts in world
+        /// units, so the rest of the factor squared is added, as a boosted enemy adds its surplus
+        /// (factor 4: 15 more times the gravity). Other bodies keep theirs.
+        /// </summary>
+        public static void AddPlayerGravitySurplus(CustomGravity __instance)
+        {
+            float extra = _appliedFactor * _appliedFactor - 1f;
+            if (extra == 0f || GravityField == null || __instance.GetComponent<NewMovement>() == null) return;
+            __instance.GetComponent<Rigidbody>().AddForce((Vector3)GravityField.GetValue(__instance) * extra, ForceMode.Acceleration);
         }
 
         internal static void Reset()

@@ -212,6 +212,8 @@ namespace UltrakillSandevistan
                 postfix: Hook(nameof(Patches.ReassertSandevistanTime)));
             count += NewMovementPatch.Install(_harmony);
             count += SpeedometerPatch.Install(_harmony);
+            count += PatchAll(GameMethods("CustomGravity", "FixedUpdate"),
+                postfix: new HarmonyMethod(typeof(SandevistanPlayerVelocityScaler), nameof(SandevistanPlayerVelocityScaler.AddPlayerGravitySurplus)));
             // Other mods' hooks go in only when those mods are loaded.
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "StopTime"), Hook(nameof(Patches.BeforeTimestopperStopTime)));
             count += PatchAll(GameMethods("The_Timestopper.Timestopper", "get_playerDeltaTime"), postfix: Hook(nameof(Patches.OverrideTimestopperDeltaTime)));
@@ -330,12 +332,32 @@ namespace UltrakillSandevistan
 
         private static void Deactivate(string reason)
         {
+            // Stamps taken on the player's clocks keep their elapsed time on the game's, as an
+            // enemy's do when its boost ends (PlatformerMovement takes the player clock in player code).
+            RebaseTimeSinceFields(WeaponTypes.Append("PlatformerMovement"), Time.time - PlayerTime);
+            RebaseTimeSinceFields(new[] { "Punch" }, Time.time - PlayerWeaponTime);
             IsActive = false;
             SandevistanEnemyBoost.ClearAll();
             // The game gets back the time scale it last asked for.
             Time.timeScale = _gameTimeScale;
             SandevistanPlayerVelocityScaler.SyncWorldUnits();
             LogInfo($"Sandevistan deactivated ({reason}), energy {Energy:P0}.");
+        }
+
+        /// <summary>
+        /// Shifts the TimeSince fields of the loaded types' components, switched off ones too, by delta.
+        /// </summary>
+        private static void RebaseTimeSinceFields(IEnumerable<string> typeNames, float delta)
+        {
+            foreach (Type type in typeNames.Select(AccessTools.TypeByName).Where(t => t != null))
+                foreach (UnityEngine.Object component in UnityEngine.Object.FindObjectsOfType(type, true))
+                    for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                        foreach (FieldInfo field in AccessTools.GetDeclaredFields(t).Where(f => !f.IsStatic && f.FieldType == typeof(TimeSince)))
+                        {
+                            TimeSince value = (TimeSince)field.GetValue(component);
+                            value.time += delta;
+                            field.SetValue(component, value);
+                        }
         }
 
         public static void DeactivateBeforeExternalTimestopper()

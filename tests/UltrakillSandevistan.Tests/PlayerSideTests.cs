@@ -173,6 +173,22 @@ namespace UltrakillSandevistan.Tests
         }
 
         [Fact]
+        public void APlayerTimeSinceKeepsItsElapsedTimeWhenDeactivated()
+        {
+            Revolver revolver = Player().gameObject.AddComponent<Revolver>();
+            Load();
+            Press();
+            revolver.Shoot();
+            EngineDriver.Run(1f);
+            float elapsed = Patches.PlayerTimeSinceElapsed(Traverse.Create(revolver).Field("sinceShot").GetValue<TimeSince>());
+            Press();
+            Assert.InRange<float>(Traverse.Create(revolver).Field("sinceShot").GetValue<TimeSince>(), elapsed, elapsed + Frame);
+            revolver.shootHeld = true;
+            EngineDriver.Step(Frame);
+            Assert.Equal(2, revolver.shots);
+        }
+
+        [Fact]
         public void PlayerVelocityIsInPlayerUnitsInPlayerCodeAndMovesAtThePlayerRate()
         {
             NewMovement player = Player();
@@ -187,12 +203,44 @@ namespace UltrakillSandevistan.Tests
             Assert.Equal(950f * (Time.fixedTime - fixedTime), player.transform.position.x - x, 1);
             Assert.Equal(10f, speedometer.speed, 3);
 
-            // The jump's velocity change is one factor, the custom gravity stays world acceleration.
+            // The jump's velocity change is one factor, the player's custom gravity the factor squared.
             player.Jump();
             EngineDriver.Step(2f);
-            Assert.Equal(20f * 95f - 40f * 0.02f, player.rb.velocity.y, 1);
+            Assert.Equal(20f * 95f - 40f * 95f * 95f * 0.02f, player.rb.velocity.y, 1);
             Press();
             Assert.Equal(10f, player.rb.velocity.x, 3);
+        }
+
+        [Fact]
+        public void AJumpWhileActivePeaksAtTheInactiveHeightAndOtherGravityStaysWorldGravity()
+        {
+            NewMovement player = Player();
+            var prop = new GameObject("Enemy");
+            prop.AddComponent<Rigidbody>();
+            prop.AddComponent<CustomGravity>();
+            Load();
+            (float height, float seconds) Jump()
+            {
+                EngineDriver.Run(1f);
+                player.Jump();
+                float start = Time.unscaledTime, peak = 0f, at = 0f;
+                while (Time.unscaledTime - start < 3f)
+                {
+                    EngineDriver.Step(Frame);
+                    if (player.transform.position.y > peak) (peak, at) = (player.transform.position.y, Time.unscaledTime - start);
+                }
+                return (peak, at);
+            }
+            (float height, float seconds) inactive = Jump();
+            PageSetting("EnemyWorldRatio").SetValue(0.25f);
+            PageSetting("PlayerSpeedRatio").SetValue(0.5f);
+            Press();
+            (float height, float seconds) active = Jump();
+            Assert.Equal(inactive.height, active.height, 20f * 0.04f);
+            Assert.Equal(inactive.seconds / 0.5f, active.seconds, 0.08f);
+            float fixedTime = Time.fixedTime, fall = prop.GetComponent<Rigidbody>().velocity.y;
+            EngineDriver.Run(1f);
+            Assert.Equal(-40f * (Time.fixedTime - fixedTime), prop.GetComponent<Rigidbody>().velocity.y - fall, 3);
         }
 
         [Fact]
