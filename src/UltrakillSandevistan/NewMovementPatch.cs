@@ -23,7 +23,7 @@ namespace UltrakillSandevistan
         /// Null when the field is absent. Install then skips the gravity hook, because GravityPatch
         /// reads this field without a null check.
         /// </summary>
-        private static readonly FieldInfo GravityField = AccessTools.Field(typeof(CustomGravity), "_gravity");
+        internal static readonly FieldInfo GravityField = AccessTools.Field(typeof(CustomGravity), "_gravity");
 
         public static void Configure(
             float jumpPowerScale,

@@ -329,10 +329,17 @@ namespace UltrakillSandevistan
             // (5 s elapsed), the stored value becomes 95, which still reads 5 s against Time.time.
             float delta = Time.time - _time;
             if (Mathf.Abs(delta) <= 0.0001f) return;
-            foreach (Component component in GetComponents<Component>())
-                for (Type t = component.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (field.FieldType == typeof(TimeSince)) { TimeSince value = (TimeSince)field.GetValue(component); value.time += delta; field.SetValue(component, value); }
+            foreach (Component component in GetComponents<Component>()) ShiftTimeSinceFields(component, delta);
+        }
+
+        /// <summary>
+        /// Shifts every TimeSince field of the component by delta; the player's clocks use it too.
+        /// </summary>
+        internal static void ShiftTimeSinceFields(Component component, float delta)
+        {
+            for (Type t = component.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (field.FieldType == typeof(TimeSince)) { TimeSince value = (TimeSince)field.GetValue(component); value.time += delta; field.SetValue(component, value); }
         }
 
         internal static SandevistanEnemyBoost BoostForExecutionInstance(object instance)

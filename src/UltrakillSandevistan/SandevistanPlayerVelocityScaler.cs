@@ -1,5 +1,4 @@
 using System.Reflection;
-using HarmonyLib;
 using UnityEngine;
 
 namespace UltrakillSandevistan
@@ -16,7 +15,6 @@ namespace UltrakillSandevistan
         private static Rigidbody _scopeBody;
         private static float _scopeFactor = 1f;
         private static float _appliedFactor = 1f;
-        private static readonly FieldInfo GravityField = AccessTools.Field(typeof(CustomGravity), "_gravity");
 
         public static bool HasPlayerCodeScope => _depth > 0;
 
@@ -75,8 +73,8 @@ namespace UltrakillSandevistan
         public static void AddPlayerGravitySurplus(CustomGravity __instance)
         {
             float extra = _appliedFactor * _appliedFactor - 1f;
-            if (extra == 0f || GravityField == null || __instance.GetComponent<NewMovement>() == null) return;
-            __instance.GetComponent<Rigidbody>().AddForce((Vector3)GravityField.GetValue(__instance) * extra, ForceMode.Acceleration);
+            if (extra == 0f || NewMovementPatch.GravityField == null || __instance.GetComponent<NewMovement>() == null) return;
+            __instance.GetComponent<Rigidbody>().AddForce((Vector3)NewMovementPatch.GravityField.GetValue(__instance) * extra, ForceMode.Acceleration);
         }
 
         internal static void Reset()

@@ -350,14 +350,8 @@ namespace UltrakillSandevistan
         private static void RebaseTimeSinceFields(IEnumerable<string> typeNames, float delta)
         {
             foreach (Type type in typeNames.Select(AccessTools.TypeByName).Where(t => t != null))
-                foreach (UnityEngine.Object component in UnityEngine.Object.FindObjectsOfType(type, true))
-                    for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                        foreach (FieldInfo field in AccessTools.GetDeclaredFields(t).Where(f => !f.IsStatic && f.FieldType == typeof(TimeSince)))
-                        {
-                            TimeSince value = (TimeSince)field.GetValue(component);
-                            value.time += delta;
-                            field.SetValue(component, value);
-                        }
+                foreach (Component component in UnityEngine.Object.FindObjectsOfType(type, true))
+                    SandevistanEnemyBoost.ShiftTimeSinceFields(component, delta);
         }
 
         public static void DeactivateBeforeExternalTimestopper()
