@@ -35,6 +35,7 @@ namespace SandevistanHost
             BepInEx.Logging.Logger.Listener = line => Console.WriteLine("  log " + line);
             BuildRun();
             PrepareEquipment();
+            Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "RiskOfOptions.dll"));
             Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Sandevistan.dll"));
             EngineDriver.Run(0.5f);
             Show("before");

@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using R2API;
 using RiskOfOptions;
@@ -20,7 +22,8 @@ public class SandevistanPlugin : BaseUnityPlugin
     void Awake()
     {
         colorChoice = Config.Bind("Visuals", "Color", SandyColor.Green, "Color of the tint and afterimages");
-        ModSettingsManager.AddOption(new ChoiceOption(colorChoice));
+        // The options menu is a soft dependency: its types are touched only when it is loaded.
+        if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions")) AddColorOption();
         
         Texture2D sigil = new(2,2);
         string[] imgs = System.IO.Directory.GetFiles(BepInEx.Paths.PluginPath, "sandy*.png*", System.IO.SearchOption.AllDirectories);
@@ -78,6 +81,9 @@ public class SandevistanPlugin : BaseUnityPlugin
         };
     }
     
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddColorOption() => ModSettingsManager.AddOption(new ChoiceOption(colorChoice));
+
     private Color PickColor() { switch (colorChoice.Value) {
         case SandyColor.Purple: return new Color(0.6f, 0.1f, 1f);
         case SandyColor.Orange: return new Color(1f, 0.5f, 0f);

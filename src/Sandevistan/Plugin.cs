@@ -983,10 +983,10 @@ namespace Sandevistan
                 // Pitch multiplier is clamped to 0.5–1 and volume to 0–1. Example: pitch 1 × 0.82
                 // = 0.82.
                 source.pitch = state.Pitch * Mathf.Clamp(_soundPitch.Value, 0.5f, 1f);
-                if (!source.ignoreListenerVolume)
+                if (source.ignoreListenerVolume)
                 {
-                    // Sources that respect listener volume are also scaled by the listener below.
-                    // Example: 0.7 × 0.7 = 0.49 of the original.
+                    // Sources that respect listener volume are lowered once, by the listener below;
+                    // these ones bypass it and are lowered here instead.
                     source.volume = state.Volume * Mathf.Clamp01(_soundVolume.Value);
                 }
                 ApplyAudioLowPass(source.gameObject);

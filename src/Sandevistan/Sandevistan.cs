@@ -482,9 +482,8 @@ namespace Sandevistan
             {
                 // AllowDeathFromOveruse bypasses this guard and lets the death go through.
                 if (Plugin.AllowDeathFromOveruse) return true;
-                // During the window every PlayerDeath call is skipped, not only the local
-                // avatar's.
-                if (Plugin.RescueInvincible) return false;
+                // During the window only the local avatar's PlayerDeath is skipped.
+                if (Plugin.RescueInvincible && PlayerAvatar.instance == __instance) return false;
             }
             catch
             {
@@ -525,7 +524,7 @@ namespace Sandevistan
             {
                 if (Plugin.AllowDeathFromOveruse) return true;
                 if (__instance == null) return true;
-                // Unlike the guard above, this one acts only for the local avatar.
+                // Like the guard above, this one acts only for the local avatar.
                 if (PlayerAvatar.instance != __instance) return true;
 
                 if (Plugin.TryRescueFromLethal(__instance)) return false;

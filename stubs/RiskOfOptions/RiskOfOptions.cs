@@ -1,13 +1,19 @@
 // Stand-in for the mod library RiskOfOptions: the settings menu lists each option, and a choice made
-// there sets the config entry the option is bound to.
+// there sets the config entry the option is bound to. The loader lists the library under its plug-in GUID.
 using System;
 using System.Collections.Generic;
+using BepInEx;
 using BepInEx.Configuration;
 using RiskOfOptions.Options;
 using UnityEngine;
 
 namespace RiskOfOptions
 {
+    [BepInPlugin("com.rune580.riskofoptions", "RiskOfOptions", "1.0.0")]
+    public sealed class RiskOfOptionsPlugin : BaseUnityPlugin
+    {
+    }
+
     public static class ModSettingsManager
     {
         /// <summary>The options the menu shows.</summary>

@@ -53,6 +53,13 @@ namespace Sandevistan.Tests
                 Assert.Contains("Sandevistan picture found: [" + Path.Combine(BepInEx.Paths.PluginPath, "Sandy", "sandy_icon.png") + "]", Game.Log);
                 Assert.Contains("Sandevistan equipment added: True", Game.Log);
             }
+
+            // Without the options menu installed the colour is left to the config file.
+            using (new Game(riskOfOptions: false))
+            {
+                Assert.Empty(ModSettingsManager.Options);
+                Assert.Contains("Sandevistan equipment added: True", Game.Log);
+            }
         }
 
         [Fact]

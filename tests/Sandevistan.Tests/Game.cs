@@ -29,7 +29,7 @@ namespace Sandevistan.Tests
         public readonly Camera Cam;
         public readonly AudioSource Audio;
 
-        public Game(string config = null, int users = 1, int skinnedParts = 1, Action beforeLoad = null)
+        public Game(string config = null, int users = 1, int skinnedParts = 1, Action beforeLoad = null, bool riskOfOptions = true)
         {
             Reset();
             Paths.SetRoot(Path.Combine(Path.GetTempPath(), "SandevistanTests-" + System.Guid.NewGuid().ToString("N")));
@@ -67,6 +67,10 @@ namespace Sandevistan.Tests
             Monster = Body("Monster", TeamIndex.Monster, new Vector3(0f, 0f, 10f));
             Audio = new GameObject("Audio").AddComponent<AudioSource>();
             beforeLoad?.Invoke();
+            if (riskOfOptions)
+            {
+                Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "RiskOfOptions.dll"));
+            }
             Plugin = Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Sandevistan.dll")).OfType<Plugin>().Single();
             EngineDriver.Step(1f / 60f);
         }

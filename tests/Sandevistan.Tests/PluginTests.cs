@@ -104,7 +104,7 @@ namespace Sandevistan.Tests
                 Assert.Equal(0.1f, animator.speed, 4);
                 Assert.InRange(game.Skill.rechargeStopwatch, 1.9f, 2.1f);
                 Assert.Equal(0.82f, game.Audio.pitch, 4);
-                Assert.Equal(0.7f, other.volume, 4);
+                Assert.Equal(1f, other.volume, 4);
                 Assert.Equal(0.7f, AudioListener.volume, 4);
                 Assert.True(own.enabled);
                 Assert.Equal(1400f, other.GetComponent<AudioLowPassFilter>().cutoffFrequency);
