@@ -398,6 +398,7 @@ namespace UltrakillSandevistan
                 if (instruction.opcode == OpCodes.Call ||
                     instruction.opcode == OpCodes.Callvirt)
                 {
+                    RedirectCancelInvoke(instruction);
                     if (Equals(instruction.operand, deltaTime))
                     {
                         instruction.opcode = OpCodes.Call;
@@ -485,11 +486,32 @@ namespace UltrakillSandevistan
                 return;
             }
 
-            (SandevistanPlugin.CoroutineRunner != null
-                 ? SandevistanPlugin.CoroutineRunner
-                 : behaviour)
-            .StartCoroutine(InvokePlayerRoutine(
-                behaviour, methodName, time, armamentClock));
+            // Listed with the enemy invokes, so a redirected CancelInvoke finds and stops it.
+            var pending = new PendingEnemyInvoke
+            {
+                Behaviour = behaviour,
+                Runner = SandevistanPlugin.CoroutineRunner != null
+                    ? SandevistanPlugin.CoroutineRunner
+                    : behaviour,
+                MethodName = methodName
+            };
+            PendingEnemyInvokes.Add(pending);
+            pending.Routine = pending.Runner.StartCoroutine(InvokePlayerRoutine(
+                behaviour, methodName, time, armamentClock, pending));
+        }
+
+        /// <summary>
+        /// Player code's CancelInvoke also stops the invokes that InvokePlayer started as
+        /// coroutines.
+        /// </summary>
+        private static void RedirectCancelInvoke(CodeInstruction instruction)
+        {
+            if (!(instruction.operand is MethodInfo method) || method.DeclaringType != typeof(MonoBehaviour) ||
+                method.Name != nameof(MonoBehaviour.CancelInvoke))
+                return;
+            instruction.opcode = OpCodes.Call;
+            instruction.operand = AccessTools.Method(typeof(Patches),
+                method.GetParameters().Length == 0 ? nameof(CancelAllEnemyInvokes) : nameof(CancelEnemyInvoke));
         }
 
         /// <summary>
@@ -500,12 +522,14 @@ namespace UltrakillSandevistan
             MonoBehaviour behaviour,
             string methodName,
             float time,
-            bool armamentClock)
+            bool armamentClock,
+            PendingEnemyInvoke pending)
         {
             if (armamentClock)
                 yield return new PlayerWeaponWaitForSeconds(time);
             else
                 yield return new PlayerWaitForSeconds(time);
+            PendingEnemyInvokes.Remove(pending);
             // The target may have been destroyed during the wait. Unity's overloaded == catches
             // this as well as a true null.
             if (behaviour == null) yield break;
@@ -620,6 +644,7 @@ namespace UltrakillSandevistan
                 if (instruction.opcode == OpCodes.Call ||
                     instruction.opcode == OpCodes.Callvirt)
                 {
+                    RedirectCancelInvoke(instruction);
                     if (Equals(instruction.operand, invoke) && playerInvoke != null)
                     {
                         instruction.opcode = OpCodes.Call;
@@ -810,14 +835,15 @@ namespace UltrakillSandevistan
                     // pushes `this` as the argument that RocketDeltaTime and RocketFixedDeltaTime
                     // need. Only `call` is matched because the Time getters are static and are
                     // emitted that way. This is the one rewrite here that adds instructions, so
-                    // the stream grows by one instruction per match.
-                    yield return new CodeInstruction(OpCodes.Ldarg_0);
+                    // the stream grows by one instruction per match. A branch to the read lands on
+                    // the added load, so the read's labels move to it.
+                    yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(instruction);
                     instruction.operand = rocketDelta;
                 }
                 else if (instruction.opcode == OpCodes.Call &&
                          Equals(instruction.operand, fixedDeltaTimeGetter))
                 {
-                    yield return new CodeInstruction(OpCodes.Ldarg_0);
+                    yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(instruction);
                     instruction.operand = rocketFixedDelta;
                 }
 
@@ -836,8 +862,8 @@ namespace UltrakillSandevistan
         }
 
         /// <summary>
-        /// This tracks an enemy invoke started as a coroutine, so CancelInvoke can find and stop
-        /// it.
+        /// This tracks an enemy or player invoke started as a coroutine, so CancelInvoke can find
+        /// and stop it.
         /// </summary>
         private sealed class PendingEnemyInvoke
         {

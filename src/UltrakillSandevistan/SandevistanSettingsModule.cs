@@ -155,12 +155,13 @@ namespace UltrakillSandevistan
         }
 
         /// <summary>
-        /// Float overload that shows two decimals in the interface, for example 0.95.
+        /// Float overload that shows two decimals in the interface, for example 0.95, and holds
+        /// the value between min and max.
         /// </summary>
         private Setting<float> Register(string key, string name, string description, float defaultValue, float min, float max, SettingGroup parent)
         {
             var setting = Register<float>(key, name, description, defaultValue, parent);
-            setting.Hints = new InterfaceHints { Decimals = 2 };
+            setting.Hints = new InterfaceHints { Decimals = 2, Min = min, Max = max };
             return setting;
         }
 
@@ -170,7 +171,7 @@ namespace UltrakillSandevistan
         private Setting<int> Register(string key, string name, string description, int defaultValue, int min, int max, SettingGroup parent)
         {
             var setting = Register<int>(key, name, description, defaultValue, parent);
-            setting.Hints = new InterfaceHints { Decimals = 0 };
+            setting.Hints = new InterfaceHints { Decimals = 0, Min = min, Max = max };
             return setting;
         }
 

@@ -86,7 +86,7 @@ namespace UltrakillSandevistan
                     float nx = (x + 0.5f) / size * 2.0f - 1.0f;
                     float distance = Mathf.Sqrt(nx * nx + ny * ny);
                     // Corners lie near 1.41, beyond 1.35, so they get the full edge weight.
-                    float peripheral = Mathf.SmoothStep(0.20f, 1.35f, distance);
+                    float peripheral = Mathf.SmoothStep(0.0f, 1.0f, (distance - 0.20f) / (1.35f - 0.20f));
                     float scan = y % 6 == 0 ? 0.08f : 0.0f;
                     // Alpha runs from 0.24 at the centre to 0.82 at the edges, with 0.08 added on
                     // every sixth row, up to 0.90.

@@ -1,5 +1,6 @@
 // Stand-in for the ThornClient.Core settings library: settings, their groups and interface hints. A
-// setting changed through Value or SetValue (as the menu does when a player edits it) raises OnValueChanged.
+// setting changed through Value or SetValue (as the menu does when a player edits it) raises OnValueChanged;
+// a number is held within its hints' Min and Max, as the menu's slider and field are.
 using System;
 using System.Globalization;
 
@@ -8,6 +9,10 @@ namespace ThornClient.Core.ConfigurableElements
     public sealed class InterfaceHints
     {
         public int Decimals { get; set; } = 2;
+
+        public float Min { get; set; } = float.MinValue;
+
+        public float Max { get; set; } = float.MaxValue;
     }
 
     public sealed class SettingGroup
@@ -60,6 +65,11 @@ namespace ThornClient.Core.ConfigurableElements
             get => value;
             set
             {
+                if (Hints != null && (value is float || value is int))
+                {
+                    float number = Convert.ToSingle(value, CultureInfo.InvariantCulture);
+                    value = (T)Convert.ChangeType(Math.Min(Math.Max(number, Hints.Min), Hints.Max), typeof(T), CultureInfo.InvariantCulture);
+                }
                 if (Equals(this.value, value))
                 {
                     return;

@@ -34,6 +34,14 @@ public class Revolver : MonoBehaviour
         Invoke("ReadyGun", fireDelay);
     }
 
+    /// <summary>A reload drops the pending ready and starts its wait again.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Reload()
+    {
+        CancelInvoke("ReadyGun");
+        Invoke("ReadyGun", fireDelay);
+    }
+
     private void ReadyGun() => gunReady = true;
 }
 

@@ -159,6 +159,10 @@ namespace UltrakillSandevistan.Tests
             Assert.Equal(SandevistanPlugin.PlayerWeaponTime, Traverse.Create(revolver).Field("sinceShot").GetValue<TimeSince>().time);
             Assert.True(SandevistanPlugin.PlayerWeaponTime > Time.time + 0.5f);
             Assert.Equal(0.5f / 0.95f, RealSecondsUntil(() => revolver.gunReady), 1);
+            revolver.Shoot();
+            EngineDriver.Run(0.3f);
+            revolver.Reload();
+            Assert.Equal(0.5f / 0.95f, RealSecondsUntil(() => revolver.gunReady), 1);
 
             float platformer = player.platformer.clock;
             EngineDriver.Step(0.1f);
@@ -327,6 +331,10 @@ namespace UltrakillSandevistan.Tests
             EngineDriver.Step(Frame);
             Assert.Equal(0.05f, Time.timeScale);
             Assert.Equal(19f, SandevistanPlugin.PlayerToWorldSpeedFactor, 3);
+            PageSetting("EnemyWorldRatio").SetValue(0f);
+            EngineDriver.Step(Frame);
+            Assert.Equal(0.01f, Time.timeScale);
+            Assert.Equal(0.01f, Entry("EnemyWorldRatio").BoxedValue);
             PageSetting("TemporalFilterColor").SetValue(Color.red);
             Assert.Equal("#FF0000FF", Entry("TemporalFilterColor").BoxedValue);
 
@@ -405,6 +413,16 @@ namespace UltrakillSandevistan.Tests
             Assert.Equal(preserved, Patches.PreservedHookArmAntiHpReads - kept);
             if (transpiler == "ReplaceRiddenRocketTimeReads")
                 Assert.Equal(OpCodes.Ldarg_0, result[result.FindIndex(i => i.operand is MethodBase m && m.Name == "RocketFixedDeltaTime") - 1].opcode);
+        }
+
+        [Fact]
+        public void TheRocketRewriteMovesABranchTargetsLabelsToTheLoadItAdds()
+        {
+            var read = new CodeInstruction(OpCodes.Call, AccessTools.PropertyGetter(typeof(Time), nameof(Time.deltaTime)));
+            read.labels.Add(default(Label));
+            List<CodeInstruction> result = Patches.ReplaceRiddenRocketTimeReads(new[] { read }).ToList();
+            Assert.Equal(new[] { OpCodes.Ldarg_0, OpCodes.Call }, result.Select(i => i.opcode));
+            Assert.Equal(new[] { 1, 0 }, result.Select(i => i.labels.Count));
         }
 
         [Fact]
