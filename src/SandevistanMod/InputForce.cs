@@ -111,8 +111,8 @@ namespace SandevistanMod
                 a.Old.Add(new KeyValuePair<FieldInfo, bool>(f, (bool)f.GetValue(pf)));
                 f.SetValue(pf, true);
             }
-            // Cleared after forcing, so each latched press is replayed by exactly one tick.
-            set.Clear();
+            // Kept until the next tick begins (LogicSlow), so each latched press is replayed by
+            // exactly one tick, for every slime of the player.
             return a;
         }
 

@@ -24,6 +24,8 @@ internal static class LogicSlow
     /// </summary>
     private static void BeginTick()
     {
+        // the presses replayed by the tick that ran are spent
+        if (runs) InputForce.ClearLatches();
         // a freeze frame advances nothing, so it owes nothing either
         if (GameTime.IsTimeStopped()) return;
         if (!Sandevistan.Any)

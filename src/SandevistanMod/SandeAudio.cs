@@ -236,9 +236,10 @@ namespace SandevistanMod
                 phase += hz / Rate;
                 double wail = (Math.Sin(2 * Math.PI * phase) + 0.35 * Math.Sin(4 * Math.PI * phase) + 0.15 * Saw(phase))
                     * 0.17 * beats;
-                air += 0.2 * (Noise(r) - air);
+                double raw = Noise(r);
+                air += 0.2 * (raw - air);
                 // Noise minus its low-passed copy leaves only the high frequencies.
-                double hiss = (Noise(r) - air) * 0.05 * beats;
+                double hiss = (raw - air) * 0.05 * beats;
                 d[i] = (float)(body + wail + hiss);
             }
             return d;
