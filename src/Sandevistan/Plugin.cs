@@ -1325,15 +1325,15 @@ namespace Sandevistan
         {
             // The trail color runs orange, then purple, then blue, then green, with each third of
             // the lifetime blending one pair.
-            if (age < 0.33333334f)
+            if (age < 1f / 3f)
             {
                 return Color.Lerp(OrangeTrailColor, PurpleTrailColor, age * 3f);
             }
-            if (age < 0.6666667f)
+            if (age < 2f / 3f)
             {
-                return Color.Lerp(PurpleTrailColor, BlueTrailColor, (age - 0.33333334f) * 3f);
+                return Color.Lerp(PurpleTrailColor, BlueTrailColor, (age - 1f / 3f) * 3f);
             }
-            return Color.Lerp(BlueTrailColor, GreenTrailColor, (age - 0.6666667f) * 3f);
+            return Color.Lerp(BlueTrailColor, GreenTrailColor, (age - 2f / 3f) * 3f);
         }
 
         private static void SetMaterialColor(Material[] materials, Color color, float fade)

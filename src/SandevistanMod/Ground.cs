@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using BoplFixedMath;
@@ -15,7 +17,7 @@ namespace SandevistanMod
         private static bool usable;
         // Cached reflection handles for the game's fixed-point rounded-rect raycast
         // (DetPhysics.RaycastToClosestRoundedRect + PointCheckAllRoundedRects).
-        private static System.Reflection.MethodInfo getDet, rayRect, pointCheck, toBool;
+        private static MethodInfo getDet, rayRect, pointCheck, toBool;
         private static Type vec2Type;
         private static object down;
 
@@ -29,22 +31,22 @@ namespace SandevistanMod
                 var rayInfo = AccessTools.TypeByName("RaycastInformation");
                 // Vec2 is tried namespace-qualified first, then by short name.
                 vec2Type = AccessTools.TypeByName("BoplFixedMath.Vec2") ?? AccessTools.TypeByName("Vec2");
-                getDet = det.GetMethod("Get", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public
-                    | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                getDet = det.GetMethod("Get", BindingFlags.Static | BindingFlags.Public
+                    | BindingFlags.NonPublic | BindingFlags.Instance);
                 // Overloads are told apart by parameter count.
-                rayRect = System.Linq.Enumerable.FirstOrDefault(det.GetMethods(System.Reflection.BindingFlags.Static
-                        | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance),
-                    m => m.Name == "RaycastToClosestRoundedRect" && m.GetParameters().Length == 3);
-                pointCheck = System.Linq.Enumerable.FirstOrDefault(det.GetMethods(System.Reflection.BindingFlags.Static
-                        | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance),
-                    m => m.Name == "PointCheckAllRoundedRects" && m.GetParameters().Length == 1);
-                toBool = System.Linq.Enumerable.FirstOrDefault(rayInfo.GetMethods(System.Reflection.BindingFlags.Static
-                        | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance),
-                    m => m.Name == "op_Implicit" && m.ReturnType == typeof(bool));
-                var downField = vec2Type.GetField("down", System.Reflection.BindingFlags.Static
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var downProp = vec2Type.GetProperty("down", System.Reflection.BindingFlags.Static
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                rayRect = det.GetMethods(BindingFlags.Static
+                        | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    .FirstOrDefault(m => m.Name == "RaycastToClosestRoundedRect" && m.GetParameters().Length == 3);
+                pointCheck = det.GetMethods(BindingFlags.Static
+                        | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    .FirstOrDefault(m => m.Name == "PointCheckAllRoundedRects" && m.GetParameters().Length == 1);
+                toBool = rayInfo.GetMethods(BindingFlags.Static
+                        | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    .FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == typeof(bool));
+                var downField = vec2Type.GetField("down", BindingFlags.Static
+                    | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var downProp = vec2Type.GetProperty("down", BindingFlags.Static
+                    | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 // down may be a static field or a property.
                 down = downField != null ? downField.GetValue(null)
                     : downProp != null ? downProp.GetValue(null, null) : null;
@@ -70,12 +72,12 @@ namespace SandevistanMod
             {
                 return null;
             }
-            var fi = o.GetType().GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var fi = o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             if (fi != null)
             {
                 return fi.GetValue(o);
             }
-            var pi = o.GetType().GetProperty(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var pi = o.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             return pi != null ? pi.GetValue(o, null) : null;
         }
 

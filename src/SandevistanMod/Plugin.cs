@@ -91,7 +91,7 @@ public class Plugin : BaseUnityPlugin
 // Typed field access by name (field names can drift between builds)
 internal sealed class FieldRef<T, F>
 {
-    private readonly System.Reflection.FieldInfo field;
+    private readonly FieldInfo field;
     /// <summary>
     /// Throws when the field is not found. Used in static readonly fields, this surfaces as a
     /// TypeInitializationException on first use of the owning class.

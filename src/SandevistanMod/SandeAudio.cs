@@ -151,8 +151,8 @@ namespace SandevistanMod
                 double haptic = val * trem * body * 0.45;
                 // The low-pass coefficient rises from 0.05 to 0.55, so the hum brightens as the
                 // glide rises.
-                double corr = 0.05 + 0.5 * f;
-                sub += corr * (Noise(r) - sub);
+                double smoothing = 0.05 + 0.5 * f;
+                sub += smoothing * (Noise(r) - sub);
                 double hum = sub * 1.6 * body * (0.3 + f);
                 double thud = Math.Sin(2 * Math.PI * 55 * t) * Math.Exp(-t * 14) * 0.9;
                 double click = t < 0.012 ? Noise(r) * (1 - t / 0.012) : 0;
@@ -168,13 +168,13 @@ namespace SandevistanMod
             // 1.5 s. envA fades over the last 0.4 s and reaches zero at the end.
             int n = 66150;
             float[] d = new float[n];
-            double orbA = 0, orbB = 0, held = 0;
+            double phaseA = 0, phaseB = 0, held = 0;
             for (int i = 0; i < n; i++)
             {
                 double t = i / (double)Rate;
-                orbA += 62.0 / Rate;
-                orbB += 65.7 / Rate;
-                double sawMix = 0.5 * Saw(orbA) + 0.5 * Saw(orbB);
+                phaseA += 62.0 / Rate;
+                phaseB += 65.7 / Rate;
+                double sawMix = 0.5 * Saw(phaseA) + 0.5 * Saw(phaseB);
                 // Sample-and-hold every 6 samples (7350 Hz), quantized to steps of 1/12.
                 if (i % 6 == 0) held = Math.Round(sawMix * 12) / 12;
                 // An 18 Hz gate drops to a quarter of the level for part of each cycle.
@@ -216,30 +216,30 @@ namespace SandevistanMod
         // 3.4s siren: a rumbling body under a wail that cycles every 760ms
         static float[] Siren(System.Random r)
         {
-            // 3.4 s. beats fades in over 0.5 s and out over the last 0.35 s.
+            // 3.4 s. The fade rises over 0.5 s and falls over the last 0.35 s.
             int n = 149940;
             float[] d = new float[n];
-            double env = 0, phase = 0, air = 0;
+            double rumble = 0, phase = 0, air = 0;
             for (int i = 0; i < n; i++)
             {
                 double t = i / (double)Rate;
-                double beats = Math.Min(1, t / 0.5) * Math.Min(1, (3.4 - t) / 0.35);
+                double fade = Math.Min(1, t / 0.5) * Math.Min(1, (3.4 - t) / 0.35);
                 double wob = 1 + 0.55 * Math.Sin(2 * Math.PI * 11 * t);
-                env += 0.035 * (Noise(r) - env);
+                rumble += 0.035 * (Noise(r) - rumble);
                 // The body grows from half to full level over the first 2 s.
-                double body = (env * 5 + Math.Sin(2 * Math.PI * 62 * t) * 0.35 + Math.Sin(2 * Math.PI * 93 * t) * 0.18)
-                    * wob * beats * (0.5 + 0.5 * Math.Min(1, t / 2.0));
+                double body = (rumble * 5 + Math.Sin(2 * Math.PI * 62 * t) * 0.35 + Math.Sin(2 * Math.PI * 93 * t) * 0.18)
+                    * wob * fade * (0.5 + 0.5 * Math.Min(1, t / 2.0));
                 double cycle = 0.5 + 0.5 * Math.Sin(2 * Math.PI * t / 0.76);
                 // The clamp holds the wail at 620 Hz while cycle is below 1/3 and at 880 Hz above
                 // 2/3, gliding between, so it alternates two pitches.
                 double hz = 620 + 260 * Math.Min(1, Math.Max(0, cycle * 3 - 1));
                 phase += hz / Rate;
                 double wail = (Math.Sin(2 * Math.PI * phase) + 0.35 * Math.Sin(4 * Math.PI * phase) + 0.15 * Saw(phase))
-                    * 0.17 * beats;
+                    * 0.17 * fade;
                 double raw = Noise(r);
                 air += 0.2 * (raw - air);
                 // Noise minus its low-passed copy leaves only the high frequencies.
-                double hiss = (raw - air) * 0.05 * beats;
+                double hiss = (raw - air) * 0.05 * fade;
                 d[i] = (float)(body + wail + hiss);
             }
             return d;
@@ -251,7 +251,7 @@ namespace SandevistanMod
             // 0.6 s.
             int n = 26460;
             float[] d = new float[n];
-            double air = 0, chirp = 0;
+            double air = 0, sawPhase = 0;
             for (int i = 0; i < n; i++)
             {
                 double t = i / (double)Rate;
@@ -262,8 +262,8 @@ namespace SandevistanMod
                 double chirps = (Math.Sin(2 * Math.PI * 1900 * t) * 0.45 + Math.Sin(2 * Math.PI * 2850 * t) * 0.2)
                     * Math.Exp(-t * 16);
                 // The saw pitch falls from 210 Hz toward 150 Hz.
-                chirp += (150 + 60 * Math.Exp(-t * 10)) / Rate;
-                double body = Saw(chirp) * Math.Exp(-t * 8)
+                sawPhase += (150 + 60 * Math.Exp(-t * 10)) / Rate;
+                double body = Saw(sawPhase) * Math.Exp(-t * 8)
                     * (Math.Sin(2 * Math.PI * 38 * t) > -0.3 ? 1 : 0.2) * 0.5
                     + raw * Math.Exp(-t * 22) * 0.25;
                 double tail = Math.Sin(2 * Math.PI * 62 * t) * Math.Exp(-t * 18) * 1.0;
@@ -280,12 +280,12 @@ namespace SandevistanMod
             float[] d = new float[n];
             double air = 0;
             // Thud onsets are 70 ms apart. The rifle report starts at 0.28 s, after the last one.
-            double[] oneds = { 0, 0.07, 0.14, 0.21 };
+            double[] onsets = { 0, 0.07, 0.14, 0.21 };
             for (int i = 0; i < n; i++)
             {
                 double t = i / (double)Rate;
                 double thud = 0;
-                foreach (double onset in oneds)
+                foreach (double onset in onsets)
                 {
                     double a = t - onset;
                     if (a < 0) continue;

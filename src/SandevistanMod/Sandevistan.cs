@@ -41,9 +41,9 @@ internal sealed class Pulse
 internal static class Sandevistan
 {
     // private SlimeController fields, read by name
-    private static readonly FieldRef<SlimeController, System.Collections.Generic.List<AbilityMonoBehaviour>> abilitiesRef
+    private static readonly FieldRef<SlimeController, List<AbilityMonoBehaviour>> abilitiesRef
         = new("abilities");
-    private static readonly FieldRef<SlimeController, BoplFixedMath.Fix[]> timersRef
+    private static readonly FieldRef<SlimeController, Fix[]> timersRef
         = new("abilityCooldownTimers");
     private static readonly FieldRef<SlimeController, bool> inAbilityRef
         = new("isInAbility");

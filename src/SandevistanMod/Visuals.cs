@@ -28,10 +28,6 @@ namespace SandevistanMod
         private static readonly FieldRef<SlimeController, SpriteRenderer> slimeRenRef =
             new FieldRef<SlimeController, SpriteRenderer>("spriteRen");
 
-        private static readonly int ShadowId = Shader.PropertyToID("_ShadowColor");
-        private static readonly int MainId = Shader.PropertyToID("_MainColor");
-        private static readonly int ReflId = Shader.PropertyToID("_ReflectionColour");
-
         /// <summary>
         /// Either lookup stays null when the state has no slime. The equip animation is skipped
         /// without a renderer, because EquipScene.Create returns on null.

@@ -186,7 +186,7 @@ namespace UltrakillSandevistan
                 }
 
                 // Only player gravity is modified; other objects retain vanilla behavior.
-                NewMovement movement = ((Component)__instance).GetComponent<NewMovement>();
+                NewMovement movement = __instance.GetComponent<NewMovement>();
                 if (movement == null)
                 {
                     return;

@@ -157,10 +157,10 @@ namespace UltrakillSandevistan
             // Keep the global world clock unchanged; only this enemy's gravity is sped up.
             // ULTRAKILL's own CustomGravity components handle arena/fake-gravity cases. Falling itself is native engine gravity, so apply only the extra portion beyond Time.fixedDeltaTime scaling.
             if (!_captured || !SandevistanPlugin.IsActive || (_customGravity != null && _customGravity.isActiveAndEnabled) || (_enemy != null && _enemy.grounded)) return;
-            float fixedX = Factor;
+            float factor = Factor;
             // Native gravity already acts once per fixed step, so only the surplus is added.
             // Factor 2 gives extra 3, for 4g in total; factor 1.5 gives extra 1.25.
-            float extra = fixedX * fixedX - 1f;
+            float extra = factor * factor - 1f;
             // Factors of 1 or below add nothing; gravity is never reduced.
             if (extra <= 0.0001f) return;
             foreach (Rigidbody body in _gravityBodies)
@@ -349,7 +349,7 @@ namespace UltrakillSandevistan
             // A Component argument is resolved only through its own parent chain. Fields are
             // scanned only for other objects, and the first field whose component has a boost
             // above it wins.
-            if (direct != null && direct != null) return direct.GetComponentInParent<SandevistanEnemyBoost>();
+            if (direct != null) return direct.GetComponentInParent<SandevistanEnemyBoost>();
             for (Type t = instance.GetType(); t != null; t = t.BaseType)
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -359,7 +359,7 @@ namespace UltrakillSandevistan
                     // Fields whose getter throws are skipped rather than aborting the search.
                     try { value = field.GetValue(instance); } catch (Exception) { continue; }
                     Component component = value as Component;
-                    if (component == null || component == null) continue;
+                    if (component == null) continue;
                     SandevistanEnemyBoost boost = component.GetComponentInParent<SandevistanEnemyBoost>();
                     if (boost != null) return boost;
                 }
@@ -369,7 +369,7 @@ namespace UltrakillSandevistan
 
         internal static float FactorFor(Component component)
         {
-            if (component == null || component == null || !SandevistanPlugin.IsActive) return 0f;
+            if (component == null || !SandevistanPlugin.IsActive) return 0f;
             SandevistanEnemyBoost boost = component.GetComponentInParent<SandevistanEnemyBoost>();
             // 0 rather than 1 signals "no boosted enemy" to callers.
             return boost != null ? boost.Factor : 0f;
@@ -377,7 +377,7 @@ namespace UltrakillSandevistan
 
         internal static float RateFor(Component component)
         {
-            if (component == null || component == null || !SandevistanPlugin.IsActive) return 0f;
+            if (component == null || !SandevistanPlugin.IsActive) return 0f;
             SandevistanEnemyBoost boost = component.GetComponentInParent<SandevistanEnemyBoost>();
             return boost != null ? boost.Rate : 0f;
         }

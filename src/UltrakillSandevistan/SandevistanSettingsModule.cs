@@ -150,7 +150,7 @@ namespace UltrakillSandevistan
         private Setting<T> Register<T>(string key, string name, string description, T defaultValue, SettingGroup parent)
         {
             var setting = CreateSetting(key, name, description, defaultValue, parent);
-            setting.OnValueChanged += (Action<T>)((T value) => SandevistanPlugin.ApplyThornSetting(key, value));
+            setting.OnValueChanged += value => SandevistanPlugin.ApplyThornSetting(key, value);
             return setting;
         }
 

@@ -6,16 +6,16 @@ namespace UltrakillSandevistan
     /// </summary>
     internal sealed class TemporalCameraFilter : MonoBehaviour
     {
-        private UnityEngine.Camera _camera;
+        private Camera _camera;
         private GameObject _overlay;
         private Material _material;
         private Texture2D _mask;
         private MeshRenderer _renderer;
-        private UnityEngine.Color _tint = new UnityEngine.Color(0.08f, 0.68f, 1.0f, 1.0f);
+        private Color _tint = new Color(0.08f, 0.68f, 1.0f, 1.0f);
         private void Awake()
         {
-            _camera = GetComponent<UnityEngine.Camera>();
-            UnityEngine.Shader shader = UnityEngine.Shader.Find("Sprites/Default") ?? UnityEngine.Shader.Find("UI/Default");
+            _camera = GetComponent<Camera>();
+            Shader shader = Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default");
             if (_camera == null || shader == null) { Debug.LogWarning("Sandevistan world filter needs a camera and a supported transparent shader."); enabled = false; return; }
             _mask = CreateMask();
             // Queue 3500 draws after the standard transparent queue at 3000. HideAndDontSave
@@ -27,7 +27,7 @@ namespace UltrakillSandevistan
             // Must be a layer the camera renders, or the quad never shows.
             _overlay.layer = FindCameraLayer(_camera);
             _overlay.transform.SetParent(_camera.transform, false);
-            _overlay.transform.localRotation = UnityEngine.Quaternion.identity;
+            _overlay.transform.localRotation = Quaternion.identity;
             _overlay.GetComponent<Collider>().enabled = false;
             _renderer = _overlay.GetComponent<MeshRenderer>();
             _renderer.sharedMaterial = _material;
@@ -35,7 +35,7 @@ namespace UltrakillSandevistan
             _renderer.receiveShadows = false;
             _overlay.SetActive(false);
         }
-        public void SetTint(UnityEngine.Color tint) { _tint = tint; }
+        public void SetTint(Color tint) { _tint = tint; }
         public void Configure(bool active, float strength, float activationAge)
         {
             if (_overlay == null || _material == null || _camera == null) return;
@@ -47,8 +47,8 @@ namespace UltrakillSandevistan
             // Sizes the quad to the frustum at that distance. At 90° FOV it is 0.22 high, and the
             // aspect ratio sets its width.
             float height = 2.0f * distance * Mathf.Tan(_camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
-            _overlay.transform.localPosition = UnityEngine.Vector3.forward * distance;
-            _overlay.transform.localScale = new UnityEngine.Vector3(height * _camera.aspect, height, 1.0f);
+            _overlay.transform.localPosition = Vector3.forward * distance;
+            _overlay.transform.localScale = new Vector3(height * _camera.aspect, height, 1.0f);
             // Unscaled time keeps the pulse steady while the world is slowed. The ripple ranges
             // from 0.84 to 1.0.
             float ripple = 0.92f + 0.08f * Mathf.Sin(Time.unscaledTime * 2.4f);
@@ -56,7 +56,7 @@ namespace UltrakillSandevistan
             // 0.
             float intro = 1.0f + 0.35f * Mathf.Exp(-Mathf.Max(0.0f, activationAge) * 5.0f);
             float alpha = Mathf.Clamp01(strength * ripple * intro);
-            _material.SetColor("_Color", new UnityEngine.Color(_tint.r, _tint.g, _tint.b, alpha));
+            _material.SetColor("_Color", new Color(_tint.r, _tint.g, _tint.b, alpha));
         }
         private void OnDestroy()
         {
@@ -64,7 +64,7 @@ namespace UltrakillSandevistan
             if (_material != null) Object.Destroy(_material);
             if (_mask != null) Object.Destroy(_mask);
         }
-        private static int FindCameraLayer(UnityEngine.Camera camera)
+        private static int FindCameraLayer(Camera camera)
         {
             int preferred = camera.gameObject.layer;
             if ((camera.cullingMask & (1 << preferred)) != 0) return preferred;
@@ -77,7 +77,7 @@ namespace UltrakillSandevistan
         {
             const int size = 128;
             Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = "SandevistanTemporalMask", filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave };
-            UnityEngine.Color[] pixels = new UnityEngine.Color[size * size];
+            Color[] pixels = new Color[size * size];
             for (int y = 0; y < size; y++)
             {
                 float ny = (y + 0.5f) / size * 2.0f - 1.0f;
@@ -91,7 +91,7 @@ namespace UltrakillSandevistan
                     // Alpha runs from 0.24 at the centre to 0.82 at the edges, with 0.08 added on
                     // every sixth row, up to 0.90.
                     float alpha = Mathf.Clamp01(0.24f + peripheral * 0.58f + scan);
-                    pixels[y * size + x] = new UnityEngine.Color(1.0f, 1.0f, 1.0f, alpha);
+                    pixels[y * size + x] = new Color(1.0f, 1.0f, 1.0f, alpha);
                 }
             }
             texture.SetPixels(pixels);
