@@ -70,7 +70,7 @@ internal sealed class MaxTacScene : MonoBehaviour
     private void Frame()
     {
         // the state's own clock, so the landing matches the kill tick
-        float f = Mathf.Clamp01((float)state.MaxTacT / (float)Tuning.MaxTacArrival);
+        float f = Mathf.Clamp01((float)state.MaxTacElapsed / (float)Tuning.MaxTacArrival);
         for (int i = 0; i < troopers.Length; i++)
         {
             var t = troopers[i];

@@ -16,7 +16,7 @@ internal sealed class SandeState
     public Fix NextPulse;
     public bool Psycho;
     public bool MaxTac;
-    public Fix MaxTacT;
+    public Fix MaxTacElapsed;
     public bool Ended;
     public bool LoadoutLogged;
     public bool Executed;
@@ -138,8 +138,8 @@ internal static class Sandevistan
             // = 33.2 s of Elapsed.
             if (s.MaxTac)
             {
-                s.MaxTacT += dt;
-                if (s.MaxTacT >= Tuning.MaxTacArrival)
+                s.MaxTacElapsed += dt;
+                if (s.MaxTacElapsed >= Tuning.MaxTacArrival)
                 {
                     // Removed before Execute, so Find no longer returns this player while the kill
                     // runs.

@@ -171,8 +171,8 @@ namespace SandevistanMod
             // the ghost.
             ghostRen.sortingOrder = ren.sortingOrder - 3;
 
-            var gen = go.AddComponent<SandevistanGhost>();
-            gen.Init(tint, life, instanced);
+            var ghost = go.AddComponent<SandevistanGhost>();
+            ghost.Init(tint, life, instanced);
 
             // Soft halo behind the ghost.
             var halo = new GameObject("SandevistanHalo");
@@ -372,7 +372,7 @@ namespace SandevistanMod
         /// <summary>
         /// Alpha is clamped because several fades go negative or above 1.
         /// </summary>
-        private static Color A(Color c, float a) =>
+        private static Color WithAlpha(Color c, float a) =>
             new Color(c.r, c.g, c.b, Mathf.Clamp01(a));
 
         private void Update()
@@ -413,11 +413,11 @@ namespace SandevistanMod
             chip.transform.rotation = Quaternion.Euler(0f, 0f, fall * 540f);
             float chipWorld = u * Mathf.Lerp(1.15f, 0.8f, fall) * (1f - 0.6f * buried);
             chip.transform.localScale = Vector3.one * (chipWorld / 1.28f);
-            chip.color = A(Color.white, Mathf.Clamp01(t / 0.08f) * (1f - buried));
+            chip.color = WithAlpha(Color.white, Mathf.Clamp01(t / 0.08f) * (1f - buried));
 
             chipHalo.transform.position = chipPos;
             chipHalo.transform.localScale = Vector3.one * (u * 2.2f / 0.64f);
-            chipHalo.color = A(violet, 0.75f * Mathf.Clamp01(t / 0.1f) * (1f - buried));
+            chipHalo.color = WithAlpha(violet, 0.75f * Mathf.Clamp01(t / 0.1f) * (1f - buried));
             // The flag makes the dock sound play once.
             if (!docked && t >= DockAt)
             {
@@ -425,24 +425,24 @@ namespace SandevistanMod
                 SandeAudio.Play(SandeAudio.Kind.Dock, 1f, 1f);
             }
 
-            float im = Mathf.Clamp01((t - DockAt) / 0.32f);
+            float impact = Mathf.Clamp01((t - DockAt) / 0.32f);
             flash.transform.position = dock;
             flash.transform.localScale =
-                Vector3.one * (u * Mathf.Lerp(2.5f, 5.5f, im) / 0.64f);
-            flash.color = t >= DockAt ? A(new Color(0.85f, 1f, 1f), (1f - im) * 0.95f) : Color.clear;
+                Vector3.one * (u * Mathf.Lerp(2.5f, 5.5f, impact) / 0.64f);
+            flash.color = t >= DockAt ? WithAlpha(new Color(0.85f, 1f, 1f), (1f - impact) * 0.95f) : Color.clear;
 
             float r1 = Mathf.Clamp01((t - DockAt) / 0.6f);
             ring1.transform.position = dock;
             ring1.transform.localScale =
                 Vector3.one * (u * Mathf.Lerp(0.6f, 7f, EaseOut(r1)) / 1.28f);
-            ring1.color = t >= DockAt ? A(cyan, (1f - r1) * 0.95f) : Color.clear;
+            ring1.color = t >= DockAt ? WithAlpha(cyan, (1f - r1) * 0.95f) : Color.clear;
 
             // The second ring starts at 1.2s and runs 0.5s, finishing just before Total.
             float r2 = Mathf.Clamp01((t - 1.2f) / 0.5f);
             ring2.transform.position = pos;
             ring2.transform.localScale =
                 Vector3.one * (u * Mathf.Lerp(0.8f, 6f, EaseOut(r2)) / 1.28f);
-            ring2.color = t >= 1.2f ? A(violet, (1f - r2) * 0.8f) : Color.clear;
+            ring2.color = t >= 1.2f ? WithAlpha(violet, (1f - r2) * 0.8f) : Color.clear;
 
             // Spine height comes from the sprite, with 3.2 units used if the PNG is missing. The
             // scale makes it 1.7u tall. Its top pivot means it grows downward.
@@ -457,7 +457,7 @@ namespace SandevistanMod
                 : t < 1.25f
                     ? 0.85f + 0.15f * Mathf.Sin(t * 34f)
                     : Mathf.Clamp01(1f - (t - 1.25f) / 0.5f);
-            spine.color = A(Color.white, pulse);
+            spine.color = WithAlpha(Color.white, pulse);
 
             for (int i = 0; i < nerves.Length; i++)
             {
@@ -478,7 +478,7 @@ namespace SandevistanMod
                 nerves[i].transform.position = np;
                 nerves[i].transform.localScale = Vector3.one * (u * 0.55f / 0.64f);
                 // sin(f·π) fades each nerve in and out, peaking mid-travel.
-                nerves[i].color = A(i % 2 == 0 ? cyan : violet,
+                nerves[i].color = WithAlpha(i % 2 == 0 ? cyan : violet,
                     Mathf.Sin(f * Mathf.PI) * 0.95f);
             }
         }
