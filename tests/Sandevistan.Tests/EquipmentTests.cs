@@ -1,4 +1,4 @@
-// The equipment plug-in's jobs (sandevistan.SandevistanPlugin, started by the loader beside Plugin), each
+// The equipment plug-in's features (sandevistan.SandevistanPlugin, started by the loader beside Plugin), each
 // driven as the game would, then the rules they rest on.
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
-// The plug-in's jobs, each started through the loader and driven frame by frame as the game would,
-// then the rules the jobs rest on.
+// The plug-in's features, each started through the loader and driven frame by frame as the game would,
+// then the rules the features rest on.
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;

@@ -1,4 +1,4 @@
-// The plug-in's jobs, each started through the loader and driven tick by tick as the game would.
+// The plug-in's features, each started through the loader and driven tick by tick as the game would.
 using System;
 using System.IO;
 using System.Linq;
@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SandevistanMod.Tests;
 
-public sealed class JobTests
+public sealed class FeatureTests
 {
     private const float Tick = Match.Tick;
 

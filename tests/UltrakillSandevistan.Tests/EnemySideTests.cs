@@ -64,7 +64,7 @@ namespace UltrakillSandevistan.Tests
         }
     }
 
-    public sealed class EnemyJobTests : EnemyLevelTest
+    public sealed class EnemyFeatureTests : EnemyLevelTest
     {
         [Fact]
         public void EachSpawnRollsOnceAgainstTheChanceAndTheSwitchTurnsEveryBoostOff()
@@ -297,7 +297,7 @@ namespace UltrakillSandevistan.Tests
             Start();
             Enemy enemy = Spawn(1f);
             Press();
-            Assert.Equal(boosted, Boosted(EnemyJobTests.Shot(enemy.transform.position + Vector3.right * distance, playerBullet)));
+            Assert.Equal(boosted, Boosted(EnemyFeatureTests.Shot(enemy.transform.position + Vector3.right * distance, playerBullet)));
         }
     }
 }

@@ -88,7 +88,7 @@ namespace UltrakillSandevistan.Tests
         protected ConfigEntryBase Entry(string key) => Plugin.Config[Plugin.Config.Keys.Single(k => k.Key == key)];
     }
 
-    public sealed class JobTests : LevelTest
+    public sealed class FeatureTests : LevelTest
     {
         [Fact]
         public void LoaderStartsThePluginWithConfigPageHooksFilterAndLoadLine()
