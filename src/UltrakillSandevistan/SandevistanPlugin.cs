@@ -129,7 +129,7 @@ namespace UltrakillSandevistan
             Energy = 1f;
             new SandevistanSettingsModule();
             // One entry a page setting, in the page's own order, with the page's defaults.
-            foreach (string key in (string[])AccessTools.Field(typeof(SandevistanSettingsModule), "SettingKeys").GetValue(null))
+            foreach (string key in SandevistanSettingsModule.SettingKeys)
                 _entries[key] = BindPageSetting(key);
             _spawnChance = Config.Bind("Enemies", "EnemySpawnChance", 0.25f, "Chance that an enemy gets its own Sandevistan when it spawns (0 never, 1 always).");
             _enemyEnabled = Config.Bind("Enemies", "EnemySandevistanEnabled", true, "Designated enemies speed up while Sandevistan is active.");

@@ -205,7 +205,7 @@ namespace UltrakillSandevistan
         /// ArgumentOutOfRangeException, which ends the sync loop before the keys after it. The
         /// order here only decides the order in which values are applied.
         /// </summary>
-        private static readonly string[] SettingKeys =
+        internal static readonly string[] SettingKeys =
         {
             "ToggleKey", "VisualsEnabled", "AfterimagesEnabled", "WorldEffectsEnabled", "TemporalFilterEnabled", "HudEnabled",
             "EnemyWorldRatio", "PlayerSpeedRatio", "CapacitySeconds", "RechargeSeconds", "SampleInterval",
